@@ -1,0 +1,10 @@
+using System;
+
+namespace Inspector {
+	public class ArchiveRecord
+	{
+		public long id;
+		public DateTime timestamp;
+		public object[] values;
+	}
+}

@@ -1,0 +1,267 @@
+using Android.App;
+using Android.Bluetooth;
+using Android.Content;
+using Android.OS;
+using Android.Runtime;
+using Android.Support.V7.App;
+using Android.Views;
+using Android.Widget;
+using System.Linq;
+using Android.Content.PM;
+using Android;
+using Android.Util;
+using Android.Support.V4.Content;
+using Android.Support.V4.App;
+using Android.Text;
+using System.Collections.Generic;
+using Android.Locations;
+
+namespace Inspector
+{
+    [Activity(
+          Label = "Поиск Bluetooth-устройств",
+          ParentActivity = typeof(ConnectionSelectorActivity),
+          ScreenOrientation = ScreenOrientation.Portrait,
+          LaunchMode = Android.Content.PM.LaunchMode.SingleTop)
+          ]
+    public class BluetoothSelectorActivity : AppCompatActivity
+    {
+        public static BluetoothViewAdapter btViewAdapter;
+        public static BluetoothAdapter bluetoothAdapter;
+        public static ListView BluetoothListView;
+        public static ProgressBar progressBar;
+        public static BluetoothSelectorActivity bluetoothSelectorActivity;
+        public static Android.Support.Design.Widget.FloatingActionButton FAB;
+
+
+        protected override void OnCreate(Bundle savedInstanceState)
+        {
+            base.OnCreate(savedInstanceState);
+            bluetoothSelectorActivity = this;
+            SetContentView(Resource.Layout.activity_selector_bluetooth);
+            BluetoothListView = FindViewById<ListView>(Resource.Id.listOfBluetooth);
+            progressBar = FindViewById<ProgressBar>(Resource.Id.BluetoothProgressBar);
+
+            var btScanResults = new List<BluetoothDevice>();
+            var receiver = new BroadcastBtReciever();
+
+            bluetoothAdapter = BluetoothAdapter.DefaultAdapter;
+
+            try
+            {
+                // Проверка разрешений на геопозицию (требуется для обнаружения bluetooth устройств) (стоковый функционал)
+
+                if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.AccessCoarseLocation) != Permission.Granted)
+                {
+                    ActivityCompat.RequestPermissions(this, new string[] { Android.Manifest.Permission.AccessCoarseLocation }, 43);
+                }
+                if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.AccessFineLocation) != Permission.Granted)
+                {
+                    ActivityCompat.RequestPermissions(this, new string[] { Android.Manifest.Permission.AccessFineLocation }, 44);
+                }
+
+                // Проверка разрешений на использование bluetooth (стоковый функционал)
+                if ((int)Build.VERSION.SdkInt < 30)
+                {
+                    if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.Bluetooth) != Permission.Granted)
+                    {
+                        ActivityCompat.RequestPermissions(this, new string[] { Android.Manifest.Permission.Bluetooth }, 45);
+                    }
+                    if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.BluetoothAdmin) != Permission.Granted)
+                    {
+                        ActivityCompat.RequestPermissions(this, new string[] { Android.Manifest.Permission.BluetoothAdmin }, 46);
+                    }
+                    if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.BluetoothPrivileged) != Permission.Granted)
+                    {
+                        ActivityCompat.RequestPermissions(this, new string[] { Android.Manifest.Permission.BluetoothPrivileged }, 47);
+                    }
+                }
+                else
+                {
+                    if (ContextCompat.CheckSelfPermission(this, "android.permission.BLUETOOTH_SCAN") != Permission.Granted)
+                    {
+                        ActivityCompat.RequestPermissions(this, new string[] { "android.permission.BLUETOOTH_SCAN" }, 48);
+                    }
+                    if (ContextCompat.CheckSelfPermission(this, "android.permission.BLUETOOTH_CONNECT") != Permission.Granted)
+                    {
+                        ActivityCompat.RequestPermissions(this, new string[] { "android.permission.BLUETOOTH_CONNECT" }, 49);
+                    }
+                    if (ContextCompat.CheckSelfPermission(this, "android.permission.BLUETOOTH_ADVERTISE") != Permission.Granted)
+                    {
+                        ActivityCompat.RequestPermissions(this, new string[] { "android.permission.BLUETOOTH_ADVERTISE" }, 50);
+                    }
+                }
+
+                //Получение списка сопряжённых bluetooth-устройств
+
+                var pairedDevices = bluetoothAdapter.BondedDevices.ToList();
+
+
+                btViewAdapter = new BluetoothViewAdapter(this, btScanResults, MainActivity.GetAllConnectionAddresses(this));
+                BluetoothListView.Adapter = btViewAdapter;
+            }
+            catch (System.Exception)
+            {
+                Intent intent = new Intent();
+                SetResult(Android.App.Result.Canceled, intent);
+                Finish();
+                return;
+            }
+
+
+
+            bool discovery = bluetoothAdapter.StartDiscovery();
+            //Поиск bluetooth-устройств
+
+
+
+            FAB = FindViewById<Android.Support.Design.Widget.FloatingActionButton>(Resource.Id.FloatingActionButton);
+            FAB.Click += (object sender, System.EventArgs e) =>
+            {
+                bool discovery1 = bluetoothAdapter.StartDiscovery();
+                if (discovery1 == false)
+                {
+                    BluetoothAdapter.DefaultAdapter.CancelDiscovery();
+                    progressBar.Visibility = ViewStates.Invisible;
+                    FAB.Visibility = ViewStates.Visible;
+                    bluetoothSelectorActivity.Title = "Выбор Bluetooth-устройства";
+
+                    // Если gps выключен - предупреждение
+                    LocationManager manager = GetSystemService(LocationService) as LocationManager;
+                    if (!manager.IsProviderEnabled(LocationManager.GpsProvider))
+                    {
+                        Android.App.AlertDialog.Builder deleteAlert = new Android.App.AlertDialog.Builder(this);
+                        deleteAlert.SetTitle("Внимание!");
+                        deleteAlert.SetMessage("Для корректного поиска устройств Bluetooth приложению требуется разрешение на использование GPS.");
+                        deleteAlert.SetCancelable(false);
+                        deleteAlert.SetPositiveButton("Ок", (sender1, e1) =>
+                        {
+                            Intent intent = new Intent(Android.Provider.Settings.ActionLocationSourceSettings);
+                            StartActivity(intent);
+                        });
+
+                        deleteAlert.Create().Show();
+                    }
+                }
+            };
+
+            if (discovery == false)
+            {
+                BluetoothAdapter.DefaultAdapter.CancelDiscovery();
+                progressBar.Visibility = ViewStates.Invisible;
+                FAB.Visibility = ViewStates.Visible;
+                bluetoothSelectorActivity.Title = "Выбор Bluetooth-устройства";
+
+                // Если gps выключен - предупреждение
+                LocationManager manager = GetSystemService(LocationService) as LocationManager;
+                if (!manager.IsProviderEnabled(LocationManager.GpsProvider))
+                {
+                    Android.App.AlertDialog.Builder deleteAlert = new Android.App.AlertDialog.Builder(this);
+                    deleteAlert.SetTitle("Внимание!");
+                    deleteAlert.SetMessage("Для корректного поиска устройств Bluetooth приложению требуется разрешение на использование GPS.");
+                    deleteAlert.SetCancelable(false);
+                    deleteAlert.SetPositiveButton("Ок", (sender1, e1) =>
+                    {
+                        Intent intent = new Intent(Android.Provider.Settings.ActionLocationSourceSettings);
+                        StartActivity(intent);
+                    });
+                    deleteAlert.Create().Show();
+                }
+                
+            }
+            else
+            {
+                FAB.Visibility = ViewStates.Gone;
+            }
+
+            var filter = new IntentFilter(BluetoothDevice.ActionFound); // поиск 
+            filter.AddAction(BluetoothAdapter.ActionDiscoveryFinished); // конец поиска
+            filter.AddAction(BluetoothAdapter.ActionDiscoveryStarted); // начало поиска
+
+            RegisterReceiver(receiver, filter);
+
+
+            BluetoothListView.ItemClick += (object sender, AdapterView.ItemClickEventArgs e) =>
+            {
+                try
+                {
+                    var selectedDevice = btViewAdapter[(int)e.Id];
+                    string macAddres = selectedDevice.Address;
+                    InspectorApp.selectedBluetoothDevice = selectedDevice;
+                    selectedDevice.CreateBond();
+                    while (selectedDevice.BondState != Bond.Bonded)
+                    {
+                        if (selectedDevice.BondState == Bond.None)
+                        {
+                            return;
+                        }
+                    }
+
+
+                    bluetoothAdapter.CancelDiscovery();
+                    Intent returnIntent = new Intent();
+                    returnIntent.PutExtra("data", selectedDevice.Address);
+                    SetResult(Android.App.Result.Ok, returnIntent);
+                    Finish();
+                }
+                catch
+                {
+                }
+            };
+        }
+
+        //-----------------------------------
+        // Сокращения назад и вверх
+        //-----------------------------------
+
+        public override void OnBackPressed()
+        {
+            BluetoothAdapter.DefaultAdapter.CancelDiscovery();
+            base.OnBackPressed();
+        }
+
+        public override bool OnSupportNavigateUp()
+        {
+            BluetoothAdapter.DefaultAdapter.CancelDiscovery();
+            return base.OnSupportNavigateUp();
+        }
+
+        //-----------------------------------
+        // Класс приёмника
+        //-----------------------------------
+        
+        [BroadcastReceiver]
+        class BroadcastBtReciever : BroadcastReceiver
+        {
+            public override void OnReceive(Context context, Intent intent)
+            {
+                string action = intent.Action;
+
+                if (action == BluetoothDevice.ActionFound)
+                {
+                    lock (this)
+                    {
+                        BluetoothDevice result = (BluetoothDevice)intent.GetParcelableExtra(BluetoothDevice.ExtraDevice);
+                        List<BluetoothDevice> devices = btViewAdapter.GetAllData();
+                        if (!devices.Select(x => x.Address).Contains(result.Address))
+                        {
+                            btViewAdapter.AddData(result);
+                        }
+                    }
+                }
+                else if (action == BluetoothAdapter.ActionDiscoveryStarted)
+                {
+                    progressBar.Visibility = ViewStates.Visible;
+                    BluetoothSelectorActivity.FAB.Visibility = ViewStates.Gone;
+                    bluetoothSelectorActivity.Title = "Поиск Bluetooth-устройств";
+                }
+                else if (action == BluetoothAdapter.ActionDiscoveryFinished)
+                {
+                    progressBar.Visibility = ViewStates.Gone;
+                    BluetoothSelectorActivity.FAB.Visibility = ViewStates.Visible;
+                    bluetoothSelectorActivity.Title = "Выбор Bluetooth-устройства";
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,34 @@
+using Android.App;
+using Android.Content;
+using Android.Hardware.Usb;
+using Android.OS;
+using Android.Support.V4.Content;
+using Android.Util;
+using Android.Widget;
+using Inspector.Comms;
+using Logika.Meters;
+using Org.Json;
+using System;
+using System.Timers;
+using static Android.OS.PowerManager;
+using Java.IO;
+
+namespace Inspector
+{
+    class UsbEventBroadcastReceiver : BroadcastReceiver
+    {
+        public override void OnReceive(Context context, Intent intent)
+        {
+            if (intent.Action == UsbManager.ActionUsbDeviceAttached)
+            {
+                Log.Debug("Inspector", "UsbBroadcastReceiver: known USB device connected");
+            }
+            else if (intent.Action == UsbManager.ActionUsbDeviceDetached)
+            {
+                Log.Debug("Inspector", "UsbBroadcastReceiver: USB device disconnected");
+                if (InspectorApp.Instance.connection is CdcConnection || InspectorApp.Instance.connection is UsbComConnection)
+                    InspectorApp.Instance.Disconnect("USB устройство отключено");
+            }
+        }
+    }
+}
