@@ -3,7 +3,7 @@ using System.IO;
 using System.Collections;
 using System.Collections.Generic;
 using System.Text;
-using Calvevo.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 
 namespace LocaleInpector
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
-using Calvevo.Zip;
+using ICSharpCode.SharpZipLib.Zip;
 
 namespace LocaleInpector {
     internal abstract class Merge {
