@@ -14,7 +14,6 @@ using Android.Util;
 using System.Threading;
 using Android.App;
 using Android.Graphics;
-using Logika.Databases.LogikaDB;
 using System.Dynamic;
 
 namespace Inspector

@@ -1,7 +1,6 @@
 using Android.Bluetooth;
 using Android.Content;
 using Android.Graphics;
-using Android.Icu.Util;
 using Android.Views;
 using Android.Widget;
 using System;

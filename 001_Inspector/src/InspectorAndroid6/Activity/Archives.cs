@@ -8,8 +8,6 @@ using Android.Widget;
 using Logika.Meters;
 using Logika.Comms.Protocols.SPBus;
 using System.Globalization;
-using static Android.Support.V7.Widget.Helper.ItemTouchHelper;
-using Android.Support.V7.Widget.Helper;
 
 namespace Inspector
 {

@@ -1,6 +1,5 @@
 using Android.Locations;
 using Android.Net;
-using Android.Net.Nsd;
 using Android.OS;
 using Android.Support.V7.App;
 using Android.Util;

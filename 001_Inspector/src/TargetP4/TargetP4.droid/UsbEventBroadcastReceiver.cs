@@ -7,10 +7,8 @@ using Android.Util;
 using Android.Widget;
 using Inspector.Comms;
 using Logika.Meters;
-using Org.Json;
 using System;
 using System.Timers;
-using static Android.OS.PowerManager;
 using Java.IO;
 
 namespace Inspector

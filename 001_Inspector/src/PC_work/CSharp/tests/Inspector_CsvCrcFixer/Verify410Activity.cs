@@ -20,11 +20,9 @@ using Android.Support.V4.Content;
 
 using Java.IO;
 
-using Com.Skd.Androidrecording;
 
 using Logika.Utils;
 using Logika.Meters;
-using Logika.Exchange;
 
 using System.Threading.Tasks;
 using System.IO.Compression;
@@ -782,6 +780,8 @@ namespace Inspector
             checkSafeFolderOpening(uri2);
 
             builder.SetContentIntent(pendingIntentShowActivity);
+            builder.AddAction(icon, "Отправить файл", pendingSendIntent);
+            builder.AddAction(icon, "Открыть папку", pendingFolderIntent);
             builder.SetLights(Color.Green.ToArgb(), 1000, 1000);
             Android.App.Notification notification = builder.Build();
 
