@@ -183,7 +183,7 @@ namespace Inspector
                         XmlElement dataElem = doc.CreateElement("TagGroup");
                         dataElem.SetAttribute("Ordinal", dataTagGroup.Key.ToString());
                         dataElem.SetAttribute("Name", commonTag.def.Name);
-                        foreach (TagData dataTag in dataTagGroup)
+                        foreach (TagData dataTag in dataTagGroup.Where(x => !(x.tag is DataTag6Container)))
                         {
                             dataElem.AppendChild(CreateFileElement(doc, dataTag.tag, dataTag.value, dataTag.oper, dataTag.eu, false, m is Logika4));
                         }
@@ -259,7 +259,7 @@ namespace Inspector
             doc.Load(name);
             foreach (XmlElement chElem in doc.DocumentElement.GetElementsByTagName("Channel"))
             {
-                foreach (XmlElement tagElem in chElem.GetElementsByTagName("Tag"))
+                foreach (XmlElement tagElem in chElem.SelectNodes("Tag"))
                 {
                     int ch = int.Parse(chElem.GetAttribute("No"));
                     string pref = chElem.GetAttribute("Prefix");
