@@ -101,7 +101,6 @@ namespace Android.App
         public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
         public void RunOnUiThread(Action action) { Phone.Current.RunOnUi(action); }
         public void StartActivityForResult(Intent intent, int requestCode) { Phone.Current.StartActivity(this, intent, requestCode); }
-        public void SetResult(Result resultCode) { SetResult(resultCode, null); }
         public void SetResult(Result resultCode, Intent data) { ResultCode = resultCode; ResultData = data; }
         public void Finish() { Phone.Current.Finish(this); }
         public void RegisterForContextMenu(View view) { view.ContextMenuOwner = this; }
@@ -115,7 +114,6 @@ namespace Android.App
         public Dialog(Context context) { Context = context; }
         public Context Context { get; }
         public Window Window => Decor;
-        internal bool IsShowing;
         internal bool Cancelable = true;
 
         protected virtual void OnCreate(Bundle savedInstanceState) { }
@@ -123,7 +121,6 @@ namespace Android.App
         public void SetContentView(int layoutResID) { SetContentView(new LayoutInflater(Context).Inflate(layoutResID, null)); }
         public void SetContentView(View view) { Decor.SetContent(view); }
         public View FindViewById(int id) => Decor.Content?.FindViewById(id);
-        public void SetCancelable(bool flag) { Cancelable = flag; }
 
         public void Show()
         {
@@ -225,9 +222,8 @@ namespace Android.App
         public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(context, intent, false);
         public static PendingIntent GetBroadcast(Context context, int requestCode, Intent intent, PendingIntentFlags flags) => new PendingIntent(context, intent, true);
 
-        internal void Send(Action<Intent> fillIn = null)
+        internal void Send()
         {
-            fillIn?.Invoke(intent);
             if (broadcast) Phone.Current.Broadcast(intent);
             else Phone.Current.StartActivity(context, intent, -1);
         }
@@ -440,8 +436,7 @@ namespace Android.Support.V4.App
 
         public class BigTextStyle : Style
         {
-            internal string Text;
-            public BigTextStyle BigText(string cs) { Text = cs; return this; }
+            public BigTextStyle BigText(string cs) => this;
         }
 
         public class Builder : Java.Lang.Object

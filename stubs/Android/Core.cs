@@ -17,7 +17,7 @@ namespace Android.Runtime
 {
     public enum JniHandleOwnership { DoNotTransfer = 0 }
 
-    [AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue | AttributeTargets.Property)]
+    [AttributeUsage(AttributeTargets.Parameter)]
     public sealed class GeneratedEnumAttribute : Attribute
     {
     }
@@ -47,7 +47,7 @@ namespace Android.OS
     public class Bundle : Java.Lang.Object
     {
         internal readonly Dictionary<string, object> Map = new Dictionary<string, object>();
-        T Get<T>(string key, T def) => Map.TryGetValue(key, out var v) && v is T t ? t : def;
+        internal T Get<T>(string key, T def) => Map.TryGetValue(key, out var v) && v is T t ? t : def;
         public string GetString(string key) => Get<string>(key, null);
         public bool GetBoolean(string key) => Get(key, false);
         public long GetLong(string key) => Get(key, 0L);
@@ -101,7 +101,6 @@ namespace Android.Content
     public interface IDialogInterface
     {
         void Cancel();
-        void Dismiss();
     }
 
     public interface IDialogInterfaceOnClickListener
@@ -175,24 +174,20 @@ namespace Android.Content
 
         public string Action { get; set; }
         public Android.Net.Uri Data { get; set; }
-        public string Type { get; set; }
         public Bundle Extras => extras;
         Bundle Ex => extras ??= new Bundle();
 
         public static Intent CreateChooser(Intent target, string title) => new Intent(ActionChooser).PutExtra(ExtraIntent, target).PutExtra(ExtraTitle, title);
         public Intent SetAction(string action) { Action = action; return this; }
         public Intent SetData(Android.Net.Uri data) { Data = data; return this; }
-        public Intent SetDataAndType(Android.Net.Uri data, string type) { Data = data; Type = type; return this; }
+        public Intent SetDataAndType(Android.Net.Uri data, string type) { Data = data; return this; }
         public Intent AddCategory(string category) => this;
         public Intent AddFlags(ActivityFlags flags) => this;
         public Intent SetFlags(ActivityFlags flags) => this;
-        public Intent PutExtra(string name, string value) { Ex.Map[name] = value; return this; }
-        public Intent PutExtra(string name, int value) { Ex.Map[name] = value; return this; }
-        public Intent PutExtra(string name, bool value) { Ex.Map[name] = value; return this; }
-        public Intent PutExtra(string name, IParcelable value) { Ex.Map[name] = value; return this; }
-        public int GetIntExtra(string name, int defaultValue) => extras != null && extras.Map.TryGetValue(name, out var v) && v is int i ? i : defaultValue;
+        public Intent PutExtra(string name, object value) { Ex.Map[name] = value; return this; }
+        public int GetIntExtra(string name, int defaultValue) => extras == null ? defaultValue : extras.Get(name, defaultValue);
         public string GetStringExtra(string name) => extras?.GetString(name);
-        public Java.Lang.Object GetParcelableExtra(string name) => extras != null && extras.Map.TryGetValue(name, out var v) ? v as Java.Lang.Object : null;
+        public Java.Lang.Object GetParcelableExtra(string name) => extras?.Get<Java.Lang.Object>(name, null);
     }
 
     public class ContentResolver : Java.Lang.Object
@@ -208,7 +203,7 @@ namespace Android.Content.PM
     public enum LaunchMode { SingleTop = 1 }
 
     [Flags]
-    public enum PackageInfoFlags { Activities = 1 }
+    public enum PackageInfoFlags { }
 
     public class PackageInfo : Java.Lang.Object
     {
@@ -311,8 +306,6 @@ namespace Android.Text
 
     public class TextChangedEventArgs : EventArgs
     {
-        public TextChangedEventArgs(IEnumerable<char> text) { Text = text; }
-        public IEnumerable<char> Text { get; }
     }
 }
 

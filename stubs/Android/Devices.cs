@@ -4,10 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using Android.App;
 using Android.Content;
 using Android.Host;
 using Android.OS;
@@ -88,8 +86,7 @@ namespace Android.Bluetooth
         public void Connect()
         {
             if (BluetoothAdapter.DefaultAdapter?.IsEnabled != true) throw new IOException("Bluetooth is off");
-            socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            socket.Connect(IPAddress.Loopback, device.Port);
+            socket = SocketStream.Relay(device.Port);
             stream = new SocketStream(socket);
         }
 
@@ -99,7 +96,7 @@ namespace Android.Bluetooth
 
 namespace Android.Hardware.Usb
 {
-    public enum UsbAddressing { Out = 0, XferControl = 0, XferIsochronous = 1, XferBulk = 2, XferInterrupt = 3, NumberMask = 15, DirMask = 128, In = 128 }
+    public enum UsbAddressing { Out = 0, XferBulk = 2, XferInterrupt = 3, In = 128 }
     public enum UsbClass { Comm = 2, CdcData = 10, VendorSpec = 255 }
 
     public class UsbManager : Java.Lang.Object
@@ -122,7 +119,6 @@ namespace Android.Hardware.Usb
 
         public UsbDeviceConnection OpenDevice(UsbDevice device) => device.Attached ? new UsbDeviceConnection(device) : null;
         public bool HasPermission(UsbDevice device) => true;
-        public void RequestPermission(UsbDevice device, PendingIntent pi) { pi?.Send(i => i.PutExtra(ExtraDevice, device).PutExtra("permission", true)); }
     }
 
     public class UsbDevice : Java.Lang.Object, IParcelable
@@ -143,9 +139,9 @@ namespace Android.Hardware.Usb
             Port = port;
             DeviceName = "/dev/bus/usb/001/" + (++count + 1).ToString("000");
             const int bulk = (int)UsbAddressing.XferBulk, intr = (int)UsbAddressing.XferInterrupt;
-            if (vendorId == 0x0403) interfaces = new[] { new UsbInterface(0, UsbClass.VendorSpec, (0x81, bulk), (0x02, bulk)) };
-            else if (vendorId == 0x067B) interfaces = new[] { new UsbInterface(0, UsbClass.VendorSpec, (0x81, intr), (0x02, bulk), (0x83, bulk)) };
-            else interfaces = new[] { new UsbInterface(0, UsbClass.Comm, (0x82, intr)), new UsbInterface(1, UsbClass.CdcData, (0x01, bulk), (0x81, bulk)) };
+            if (vendorId == 0x0403) interfaces = new[] { new UsbInterface(UsbClass.VendorSpec, (0x81, bulk), (0x02, bulk)) };
+            else if (vendorId == 0x067B) interfaces = new[] { new UsbInterface(UsbClass.VendorSpec, (0x81, intr), (0x02, bulk), (0x83, bulk)) };
+            else interfaces = new[] { new UsbInterface(UsbClass.Comm, (0x82, intr)), new UsbInterface(UsbClass.CdcData, (0x01, bulk), (0x81, bulk)) };
         }
 
         public int VendorId { get; }
@@ -165,14 +161,12 @@ namespace Android.Hardware.Usb
     {
         readonly UsbEndpoint[] endpoints;
 
-        internal UsbInterface(int id, UsbClass cls, params (int Address, int Type)[] eps)
+        internal UsbInterface(UsbClass cls, params (int Address, int Type)[] eps)
         {
-            Id = id;
             InterfaceClass = cls;
             endpoints = eps.Select(e => new UsbEndpoint(e.Address, (UsbAddressing)e.Type)).ToArray();
         }
 
-        public int Id { get; }
         public UsbClass InterfaceClass { get; }
         public int EndpointCount => endpoints.Length;
         public UsbEndpoint GetEndpoint(int index) => endpoints[index];
@@ -229,7 +223,7 @@ namespace Android.Hardware.Usb
             try
             {
                 if (!Live) return -1;
-                socket ??= Connect();
+                socket ??= SocketStream.Relay(device.Port);
                 if (endpoint.Direction == UsbAddressing.Out)
                 {
                     socket.Send(buffer, offset, length, SocketFlags.None);
@@ -262,13 +256,6 @@ namespace Android.Hardware.Usb
             {
                 return -1;
             }
-        }
-
-        Socket Connect()
-        {
-            var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            s.Connect(IPAddress.Loopback, device.Port);
-            return s;
         }
 
         public void Close()

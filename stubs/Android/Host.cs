@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -429,14 +430,12 @@ namespace Android.Host
         internal void ShowDialog(Dialog d)
         {
             lock (dialogs) if (!dialogs.Contains(d)) dialogs.Add(d);
-            d.IsShowing = true;
             Invalidate();
         }
 
         internal void DismissDialog(Dialog d)
         {
             lock (dialogs) dialogs.Remove(d);
-            d.IsShowing = false;
             Invalidate();
         }
 
@@ -561,7 +560,7 @@ namespace Android.Host
             if (a.Length > 1 && v != null && int.TryParse(a[1], out int row))
             {
                 var lv = Ancestors(v).OfType<ListView>().FirstOrDefault();
-                int flat = lv is ExpandableListView el ? el.GetFlatListPosition(ExpandableListView.GetPackedPositionForGroup(row)) : row;
+                int flat = FlatPosition(lv, row, -1);
                 if (lv == null || flat < 0) return "no row " + row;
                 ScrollTo(lv, flat);
                 v = Candidates(a[0]).FirstOrDefault(x => Ancestors(x).Contains(lv) && lv.GetPositionForView(x) == flat);
@@ -571,6 +570,10 @@ namespace Android.Host
             v.PerformClick();
             return null;
         }
+
+        // Row n of a list; of an expandable list, group n or (m >= 0) its child m.
+        static int FlatPosition(ListView lv, int n, int m) => lv is ExpandableListView el
+            ? el.GetFlatListPosition(m < 0 ? ExpandableListView.GetPackedPositionForGroup(n) : ExpandableListView.GetPackedPositionForChild(n, m)) : n;
 
         static IEnumerable<View> Ancestors(View v)
         {
@@ -600,7 +603,7 @@ namespace Android.Host
             }
             if (!(v is ListView lv)) return "no list " + a[0];
             var el = lv as ExpandableListView;
-            int flat = el != null ? el.GetFlatListPosition(m < 0 ? ExpandableListView.GetPackedPositionForGroup(n) : ExpandableListView.GetPackedPositionForChild(n, m)) : n;
+            int flat = FlatPosition(lv, n, m);
             if (flat < 0 || flat >= lv.Adapter.Count) return "no row " + pos;
             ScrollTo(lv, flat);
             var row = lv.GetChildAt(flat - lv.First);
@@ -608,7 +611,7 @@ namespace Android.Host
             if (hold)
             {
                 if (lv.ContextMenuOwner == null) return "no context menu";
-                var menu = new Menu { Info = new AdapterView.AdapterContextMenuInfo(row, flat, id) };
+                var menu = new Menu { Info = new AdapterView.AdapterContextMenuInfo(flat) };
                 lv.ContextMenuOwner.OnCreateContextMenu(menu, lv, menu.Info);
                 if (menu.Items.Count > 0)
                 {
@@ -620,7 +623,7 @@ namespace Android.Host
             if (el == null)
             {
                 if (!lv.Adapter.IsEnabled(flat)) return "row " + pos + " is disabled";
-                lv.OnItemClick(row, flat, id);
+                lv.OnItemClick(id);
             }
             else if (m >= 0)
             {
@@ -759,7 +762,7 @@ namespace Android.Host
                     if (id != null || tv.Text.Length > 0) sb.AppendLine(Lines(head, indent, tv.Text) + (tv.Error != null ? " [error: " + tv.Error + "]" : "") + (tv.Background != null ? " {" + tv.Background + "}" : ""));
                     return;
                 case ImageView iv:
-                    if (id != null) sb.AppendLine(head + (v is ImageButton ? "[button] " : "") + (iv.Drawable?.ToString() ?? "(none)"));
+                    if (id != null) sb.AppendLine(head + (v is FloatingActionButton ? "[button] " : "") + (iv.Drawable?.ToString() ?? "(none)"));
                     return;
                 case ViewGroup g:
                     foreach (var c in g.Children) DumpView(sb, c, indent);
@@ -778,8 +781,7 @@ namespace Android.Host
                 string label = flat.ToString(), mark = "";
                 if (el != null)
                 {
-                    long p = el.GetExpandableListPosition(flat);
-                    int g = ExpandableListView.GetPackedPositionGroup(p), c = ExpandableListView.GetPackedPositionChild(p);
+                    var (g, c) = el.GroupAndChild(flat);
                     label = c < 0 ? g.ToString() : "  " + g + "." + c;
                     if (c < 0 && el.ExpandableListAdapter.GetChildrenCount(g) > 0) mark = el.IsGroupExpanded(g) ? " [-]" : " [+]";
                 }
@@ -806,13 +808,20 @@ namespace Android.Host
     {
         public SocketStream(Socket socket) : base(socket, true) { }
         public int Available => Socket.Available;
+
+        // A connection to the relay's TCP port on 127.0.0.1.
+        internal static Socket Relay(int port)
+        {
+            var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            s.Connect(IPAddress.Loopback, port);
+            return s;
+        }
     }
 
     // The app's resources: ids from its Resource class, layouts and values from Resources/ beside its assembly.
     sealed class Res
     {
         readonly Type resource;
-        readonly Assembly app;
         readonly string dir;
         readonly Dictionary<string, Dictionary<int, string>> names = new Dictionary<string, Dictionary<int, string>>();
         readonly Dictionary<string, int> ids = new Dictionary<string, int>();
@@ -822,7 +831,6 @@ namespace Android.Host
 
         internal Res(Assembly app, string ns)
         {
-            this.app = app;
             resource = app.GetType(ns + ".Resource") ?? app.GetTypes().First(t => t.Name == "Resource");
             dir = Path.Combine(Path.GetDirectoryName(app.Location), "Resources");
             foreach (var f in Fields("Id")) ids[f.Name] = (int)f.GetValue(null);
@@ -852,19 +860,18 @@ namespace Android.Host
 
         internal string File(string folder, int id)
         {
-            string name = Name(char.ToUpper(folder[0]) + folder.Substring(1), id) ?? throw new KeyNotFoundException("Resource ID #0x" + id.ToString("x"));
+            string name = Known(char.ToUpper(folder[0]) + folder.Substring(1), id);
             return Directory.GetFiles(Path.Combine(dir, folder)).First(f => Path.GetFileNameWithoutExtension(f).Equals(name, StringComparison.OrdinalIgnoreCase));
         }
 
-        internal Drawable Drawable(int id) => new Drawable { Name = Name("Drawable", id) ?? throw new KeyNotFoundException("Resource ID #0x" + id.ToString("x")) };
+        internal Drawable Drawable(int id) => new Drawable { Name = Known("Drawable", id) };
+        string Known(string kind, int id) => Name(kind, id) ?? throw new KeyNotFoundException("Resource ID #0x" + id.ToString("x"));
 
         internal string String(string name)
         {
             lock (layouts) strings ??= XDocument.Load(Path.Combine(dir, "values", "strings.xml")).Root.Elements("string").ToDictionary(e => (string)e.Attribute("name"), e => e.Value);
             return strings.TryGetValue(name ?? "", out var s) ? s : throw new KeyNotFoundException("String resource " + name);
         }
-
-        string Value(string v) => v != null && v.StartsWith("@string/") ? String(v.Substring(8)) : v;
 
         internal View Inflate(Context context, int layout, ViewGroup root, bool attach)
         {
@@ -890,7 +897,6 @@ namespace Android.Host
             ["Button"] = c => new Button(c),
             ["CheckBox"] = c => new CheckBox(c),
             ["ImageView"] = c => new ImageView(c),
-            ["ImageButton"] = c => new ImageButton(c),
             ["ProgressBar"] = c => new ProgressBar(c),
             ["Spinner"] = c => new Spinner(c),
             ["ListView"] = c => new ListView(c),
@@ -903,44 +909,20 @@ namespace Android.Host
         View Build(Context c, XElement e)
         {
             string tag = e.Name.LocalName;
-            if (tag == "include")
-            {
-                string lay = ((string)e.Attribute("layout")).Substring(8);
-                var inc = Build(c, XDocument.Load(Directory.GetFiles(Path.Combine(dir, "layout")).First(f => Path.GetFileNameWithoutExtension(f) == lay)).Root);
-                if (e.Attribute(A + "id") != null) inc.Id = Id(IdOf((string)e.Attribute(A + "id")), true);
-                return inc;
-            }
-            View v;
-            if (!tag.Contains('.') || tag.StartsWith("android."))
-            {
-                string shortName = tag.Substring(tag.LastIndexOf('.') + 1);
-                v = kinds.TryGetValue(shortName, out var make) ? make(c) : e.HasElements ? new FrameLayout(c) : new View(c);
-            }
-            else
-            {
-                var t = app.GetTypes().FirstOrDefault(x => x.FullName.Equals(tag, StringComparison.OrdinalIgnoreCase)) ?? throw new InvalidOperationException("Binary XML file: Error inflating class " + tag);
-                v = (View)Activator.CreateInstance(t, c);
-            }
+            View v = kinds[tag.Substring(tag.LastIndexOf('.') + 1)](c);
             string At(string n) => (string)e.Attribute(A + n);
             if (At("id") != null) v.Id = Id(IdOf(At("id")), true);
             v.LayoutParameters = new ViewGroup.LayoutParams(Dim(At("layout_width")), Dim(At("layout_height")))
             {
                 Weight = float.TryParse(At("layout_weight"), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float w) ? w : 0
             };
-            if (At("visibility") == "gone") v.Visibility = ViewStates.Gone;
-            else if (At("visibility") == "invisible") v.Visibility = ViewStates.Invisible;
-            if (At("enabled") == "false") v.Enabled = false;
             if (v is TextView tv)
             {
-                tv.Text = Value(At("text"));
-                tv.Hint = Value(At("hint"));
+                tv.Text = At("text");
                 if (At("inputType") == "number") tv.InputType = Android.Text.InputTypes.ClassNumber;
             }
-            if (v is CompoundButton cb) cb.Checked = At("checked") == "true";
             if (v is LinearLayout ll) ll.Orientation = At("orientation") == "vertical" ? Orientation.Vertical : Orientation.Horizontal;
-            string src = At("src") ?? (string)e.Attributes().FirstOrDefault(x => x.Name.LocalName == "srcCompat");
-            if (v is ImageView iv && src != null && src.StartsWith("@drawable/")) iv.Drawable = new Drawable { Name = src.Substring(10) };
-            if (v is ViewGroup g) foreach (var child in e.Elements().Where(x => x.Name.LocalName != "requestFocus")) g.AddView(Build(c, child));
+            if (v is ViewGroup g) foreach (var child in e.Elements()) g.AddView(Build(c, child));
             return v;
         }
 
@@ -948,11 +930,11 @@ namespace Android.Host
 
         static int Dim(string v)
         {
-            if (v == null || v == "wrap_content") return ViewGroup.LayoutParams.WrapContent;
-            if (v == "match_parent" || v == "fill_parent") return ViewGroup.LayoutParams.MatchParent;
+            if (v == "wrap_content") return ViewGroup.LayoutParams.WrapContent;
+            if (v == "match_parent") return ViewGroup.LayoutParams.MatchParent;
             string num = new string(v.TakeWhile(ch => char.IsDigit(ch) || ch == '.').ToArray());
             float f = float.Parse(num, System.Globalization.CultureInfo.InvariantCulture);
-            return (int)(v.EndsWith("px") ? f : f * Phone.Density);
+            return (int)(f * Phone.Density);
         }
     }
 }

@@ -11,7 +11,6 @@ namespace Java.Lang
     public class Object
     {
         public static implicit operator Object(int value) => new Integer(value);
-        public static implicit operator Object(string value) => value == null ? null : new String(value);
     }
 
     public sealed class String : Object, ICharSequence

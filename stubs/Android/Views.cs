@@ -47,7 +47,6 @@ namespace Android.Views
         public IViewParent Parent => ParentRef;
         public bool Enabled { get; set; } = true;
         public ViewGroup.LayoutParams LayoutParameters { get; set; }
-        public int Width { get; internal set; }
         public int Height { get; internal set; }
         public ViewTreeObserver ViewTreeObserver => observer ??= new ViewTreeObserver();
         internal ViewTreeObserver Observer => observer;
@@ -104,7 +103,6 @@ namespace Android.Views
 
         internal virtual void Arrange(int width, int height)
         {
-            Width = width;
             Height = height;
         }
     }
@@ -286,7 +284,7 @@ namespace Android.Views.InputMethods
 namespace Android.Widget
 {
     public enum Orientation { Horizontal = 0, Vertical = 1 }
-    public enum ToastLength { Short = 0, Long = 1 }
+    public enum ToastLength { Short = 0 }
 
     public class Toast : Java.Lang.Object
     {
@@ -305,14 +303,13 @@ namespace Android.Widget
         }
 
         string text = "", error;
-        internal IOnEditorActionListener EditorActionListener;
 
         public TextView(Context context) : base(context) { }
         public event EventHandler<TextChangedEventArgs> TextChanged;
         public string Hint { get; set; }
         public InputTypes InputType { get; set; }
         public GravityFlags Gravity { get; set; }
-        public Java.Lang.ICharSequence TextFormatted { get => new Java.Lang.String(text); set => Text = value?.ToString(); }
+        public Java.Lang.ICharSequence TextFormatted { set => Text = value?.ToString(); }
 
         public string Text
         {
@@ -321,7 +318,7 @@ namespace Android.Widget
             {
                 text = value ?? "";
                 Phone.Invalidate();
-                TextChanged?.Invoke(this, new TextChangedEventArgs(text));
+                TextChanged?.Invoke(this, new TextChangedEventArgs());
             }
         }
 
@@ -333,7 +330,7 @@ namespace Android.Widget
 
         public void SetTextColor(Color color) { }
         public void SetHeight(int pixels) { FixedHeight = pixels; }
-        public void SetOnEditorActionListener(IOnEditorActionListener l) { EditorActionListener = l; }
+        public void SetOnEditorActionListener(IOnEditorActionListener l) { }
         public void SetCompoundDrawablesRelativeWithIntrinsicBounds(Drawable drwableStart, Drawable drwableTop, Drawable drwableEnd, Drawable drwableBottom) { }
         internal override int Measure(int width) => 60 * Math.Max(1, text.Trim().Split('\n').Length);
     }
@@ -381,11 +378,6 @@ namespace Android.Widget
         public void SetImageDrawable(Drawable drawable) { Drawable = drawable; Phone.Invalidate(); }
     }
 
-    public class ImageButton : ImageView
-    {
-        public ImageButton(Context context) : base(context) { }
-    }
-
     public class ProgressBar : View
     {
         public ProgressBar(Context context) : base(context) { }
@@ -406,7 +398,6 @@ namespace Android.Widget
     {
         public LinearLayout(Context context) : base(context) { }
         public Orientation Orientation { get; set; }
-        public void SetGravity(GravityFlags gravity) { }
         bool Vertical => Orientation == Orientation.Vertical;
         internal override int Measure(int width) => Vertical ? Shown.Sum(c => c.HeightFor(width, 0)) : base.Measure(width);
 
@@ -417,7 +408,6 @@ namespace Android.Widget
                 base.Arrange(width, height);
                 return;
             }
-            Width = width;
             Height = height;
             var kids = Shown.ToList();
             float Weight(View c) => c.LayoutParameters == null ? 0 : c.LayoutParameters.Weight > 0 ? c.LayoutParameters.Weight : c.LayoutParameters.Height == LayoutParams.MatchParent ? 1 : 0;
@@ -443,7 +433,6 @@ namespace Android.Widget
     {
         internal event Action Changed;
         public abstract int Count { get; }
-        public abstract Java.Lang.Object GetItem(int position);
         public abstract long GetItemId(int position);
         public abstract View GetView(int position, View convertView, ViewGroup parent);
         public virtual bool IsEnabled(int position) => true;
@@ -453,7 +442,6 @@ namespace Android.Widget
     public abstract class BaseAdapter<T> : BaseAdapter
     {
         public abstract T this[int position] { get; }
-        public override Java.Lang.Object GetItem(int position) => (object)this[position] as Java.Lang.Object;
     }
 
     public class ArrayAdapter<T> : BaseAdapter<T>
@@ -506,25 +494,19 @@ namespace Android.Widget
     {
         public class ItemClickEventArgs : EventArgs
         {
-            public ItemClickEventArgs(AdapterView parent, View view, int position, long id) { Parent = parent; View = view; Position = position; Id = id; }
-            public AdapterView Parent { get; }
-            public View View { get; }
-            public int Position { get; }
+            public ItemClickEventArgs(long id) { Id = id; }
             public long Id { get; }
         }
 
         public class AdapterContextMenuInfo : Java.Lang.Object, IContextMenuContextMenuInfo
         {
-            public AdapterContextMenuInfo(View targetView, int position, long id) { TargetView = targetView; Position = position; Id = id; }
-            public View TargetView { get; }
+            public AdapterContextMenuInfo(int position) { Position = position; }
             public int Position { get; }
-            public long Id { get; }
         }
 
         protected AdapterView(Context context) : base(context) { }
         public event EventHandler<ItemClickEventArgs> ItemClick;
-        internal bool HasItemClick => ItemClick != null;
-        internal void OnItemClick(View view, int position, long id) { ItemClick?.Invoke(this, new ItemClickEventArgs(this, view, position, id)); }
+        internal void OnItemClick(long id) { ItemClick?.Invoke(this, new ItemClickEventArgs(id)); }
     }
 
     public class ListView : AdapterView
@@ -567,7 +549,6 @@ namespace Android.Widget
 
         internal override void Arrange(int width, int height)
         {
-            Width = width;
             Height = height;
             if (RowsDirty || width != RowsWidth || height != RowsHeight) BuildRows(width, height);
             foreach (var r in Children) r.Arrange(width, r.HeightFor(width, 0));
@@ -665,25 +646,29 @@ namespace Android.Widget
         public static int GetPackedPositionGroup(long packedPosition) => packedPosition == 0xFFFFFFFFL ? -1 : (int)((packedPosition & 0x7FFFFFFF00000000L) >> 32);
         public static int GetPackedPositionChild(long packedPosition) => packedPosition == 0xFFFFFFFFL || packedPosition >= 0 ? -1 : (int)(packedPosition & 0xFFFFFFFF);
 
+        // The group and child (-1 for a group row) shown at a flat list position.
+        internal (int Group, int Child) GroupAndChild(int flatListPosition)
+        {
+            long p = GetExpandableListPosition(flatListPosition);
+            return (GetPackedPositionGroup(p), GetPackedPositionChild(p));
+        }
+
         // The flat list of visible groups and children that the list's rows show.
         sealed class Flat : BaseAdapter
         {
             readonly ExpandableListView lv;
             public Flat(ExpandableListView lv) { this.lv = lv; }
             public override int Count => lv.Positions().Count;
-            public override Java.Lang.Object GetItem(int position) => null;
 
             public override long GetItemId(int position)
             {
-                long p = lv.GetExpandableListPosition(position);
-                int g = GetPackedPositionGroup(p), c = GetPackedPositionChild(p);
+                var (g, c) = lv.GroupAndChild(position);
                 return c < 0 ? lv.adapter.GetGroupId(g) : lv.adapter.GetChildId(g, c);
             }
 
             public override View GetView(int position, View convertView, ViewGroup parent)
             {
-                long p = lv.GetExpandableListPosition(position);
-                int g = GetPackedPositionGroup(p), c = GetPackedPositionChild(p);
+                var (g, c) = lv.GroupAndChild(position);
                 return c < 0 ? lv.adapter.GetGroupView(g, lv.IsGroupExpanded(g), convertView, parent)
                     : lv.adapter.GetChildView(g, c, c == lv.adapter.GetChildrenCount(g) - 1, convertView, parent);
             }
@@ -801,7 +786,7 @@ namespace Android.Support.Design.Widget
         public void SetupWithViewPager(ViewPager viewPager) { Pager = viewPager; }
     }
 
-    public class FloatingActionButton : Android.Widget.ImageButton
+    public class FloatingActionButton : Android.Widget.ImageView
     {
         public FloatingActionButton(Context context) : base(context) { }
     }

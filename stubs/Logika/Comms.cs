@@ -7,16 +7,18 @@ namespace Logika.Comms
 {
     public enum ExcSeverity { Error }
 
-    public enum CommError { Timeout, Protocol }
+    public enum CommError { Timeout }
 
     public class ECommException : Exception
     {
+        internal const string ProtocolError = "ошибка протокола обмена";
+
         public ECommException(ExcSeverity severity, CommError reason)
-            : this(severity, reason, reason == CommError.Timeout ? "нет ответа от прибора" : "ошибка протокола обмена")
+            : base("нет ответа от прибора")
         {
         }
 
-        internal ECommException(ExcSeverity severity, CommError reason, string message)
+        internal ECommException(string message)
             : base(message)
         {
         }

@@ -4,15 +4,11 @@ using System;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Text;
-using Logika.Comms;
+using Logika.Comms.Protocols;
 
 namespace Logika.Comms.Connections
 {
-    public enum BaudRate
-    {
-        Unknown = 0, b1200 = 1200, b2400 = 2400, b4800 = 4800, b9600 = 9600,
-        b19200 = 19200, b38400 = 38400, b57600 = 57600, b115200 = 115200
-    }
+    public enum BaudRate { Unknown = 0, b2400 = 2400 }
 
     // values as the serial chips encode them
     public enum StopBits { One = 0, OnePointFive = 1, Two = 2 }
@@ -22,7 +18,7 @@ namespace Logika.Comms.Connections
     [Flags]
     public enum PurgeFlags { Rx = 1, Tx = 2 }
 
-    public abstract class Connection : IDisposable
+    public abstract class Connection
     {
         public enum MonitorEventType { Transmit, Receive, CommError }
 
@@ -59,12 +55,6 @@ namespace Logika.Comms.Connections
             }
         }
 
-        public void Dispose()
-        {
-            Close();
-            Dispose(true);
-        }
-
         public virtual void Dispose(bool disposing)
         {
         }
@@ -91,7 +81,7 @@ namespace Logika.Comms.Connections
                 {
                     if (!isOpen)
                     {
-                        throw new ECommException(ExcSeverity.Error, CommError.Protocol, "соединение не открыто");
+                        throw new ECommException("соединение не открыто");
                     }
                     InternalPurgeComms(PurgeFlags.Rx | PurgeFlags.Tx);
                     rx.Clear();
@@ -101,8 +91,8 @@ namespace Logika.Comms.Connections
                     byte[] buf = new byte[4096];
                     while (true)
                     {
-                        int eol;
-                        while ((eol = rx.IndexOf((byte)'\n')) < 0)
+                        string reply;
+                        while ((reply = Wire.TakeLine(rx)) == null)
                         {
                             int n = InternalRead(buf, 0, buf.Length);
                             if (n <= 0)
@@ -112,8 +102,7 @@ namespace Logika.Comms.Connections
                             notify(MonitorEventType.Receive, n + " bytes");
                             rx.AddRange(new ArraySegment<byte>(buf, 0, n));
                         }
-                        string reply = Encoding.UTF8.GetString(rx.GetRange(0, eol).ToArray()).TrimEnd('\r');
-                        rx.RemoveRange(0, eol + 1);
+                        reply = reply.TrimEnd('\r');
                         if (reply.StartsWith(id))
                         {
                             return reply.Substring(id.Length);
@@ -127,7 +116,7 @@ namespace Logika.Comms.Connections
                     {
                         throw;
                     }
-                    throw new ECommException(ExcSeverity.Error, CommError.Protocol, ex.Message);
+                    throw new ECommException(ex.Message);
                 }
             }
         }

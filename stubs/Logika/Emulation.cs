@@ -76,7 +76,7 @@ namespace Logika.Emulation
             {
                 foreach (var r in e.EnumerateObject())
                 {
-                    d.ranges[r.Name] = r.Value.EnumerateArray().Select(x => x.GetDouble()).ToArray();
+                    d.ranges[r.Name] = numbers(r.Value);
                 }
             }
             if (p.TryGetProperty("archives", out e))
@@ -84,7 +84,7 @@ namespace Logika.Emulation
                 foreach (var a in e.EnumerateObject())
                 {
                     d.archives[a.Name] = (a.Value.GetProperty("count").GetInt32(), a.Value.GetProperty("fields").EnumerateObject()
-                        .ToDictionary(x => x.Name, x => x.Value.EnumerateArray().Select(v => v.GetDouble()).ToArray()));
+                        .ToDictionary(x => x.Name, x => numbers(x.Value)));
                 }
             }
             if (p.TryGetProperty("events", out e))
@@ -97,6 +97,8 @@ namespace Logika.Emulation
             }
             return d;
         }
+
+        static double[] numbers(JsonElement e) => e.EnumerateArray().Select(x => x.GetDouble()).ToArray();
 
         public void Start(int port)
         {
@@ -164,12 +166,10 @@ namespace Logika.Emulation
                 while (!stopped && (n = s.Read(buf, 0, buf.Length)) > 0)
                 {
                     rx.AddRange(new ArraySegment<byte>(buf, 0, n));
-                    int eol;
-                    while ((eol = rx.IndexOf((byte)'\n')) >= 0)
+                    string line;
+                    while ((line = Wire.TakeLine(rx)) != null)
                     {
-                        string line = Encoding.UTF8.GetString(rx.GetRange(0, eol).ToArray());
-                        rx.RemoveRange(0, eol + 1);
-                        byte[] reply = Encoding.UTF8.GetBytes(Handle(line) + "\n");
+                        byte[] reply = Handle(line);
                         s.Write(reply, 0, reply.Length);
                     }
                 }
@@ -194,7 +194,7 @@ namespace Logika.Emulation
                     string text = Encoding.UTF8.GetString(udp.Receive(ref ep));
                     foreach (var line in text.Split('\n').Where(x => x.Trim() != ""))
                     {
-                        byte[] reply = Encoding.UTF8.GetBytes(Handle(line) + "\n");
+                        byte[] reply = Handle(line);
                         udp.Send(reply, reply.Length, ep);
                     }
                 }
@@ -205,10 +205,10 @@ namespace Logika.Emulation
         }
 
         // one request line -> one reply line
-        string Handle(string line)
+        byte[] Handle(string line)
         {
             string[] r = line.TrimEnd('\r').Split('\t');
-            return r[0] + "\t" + handle(r.Skip(1).ToArray());
+            return Encoding.UTF8.GetBytes(r[0] + "\t" + handle(r.Skip(1).ToArray()) + "\n");
         }
 
         string handle(string[] a)
@@ -221,12 +221,12 @@ namespace Logika.Emulation
                     {
                         case "HELLO": return ok(Meter.GetType().Name, Meter.Caption + " (эмулятор)", "00");
                         case "CLOCK": return ok(Wire.Time(now));
-                        case "SPEED": return ok(a[1]);
-                        case "SELECT": return ok(a[1]);
+                        case "SPEED":
+                        case "SELECT": return ok();
                         case "READ": return ok(a.Skip(1).SelectMany(read).ToArray());
                         case "WRITE": return write(int.Parse(a[1]), int.Parse(a[2]), a[3] == "" ? null : int.Parse(a[3]), Wire.Decode(a[4]) as string, a[5] == "1");
                         case "DESC": return ok(fields(archive(a[1])).SelectMany(f => new[] { f.Ordinal.ToString(), f.ChannelDef.Start.ToString(), f.EU, f.Name }).ToArray());
-                        case "ARCH": return readArchive(archive(a[1]), int.Parse(a[2]), Wire.Time(a[3]), Wire.Time(a[4]), int.Parse(a[5]), a[6] == "+");
+                        case "ARCH": return readArchive(archive(a[1]), Wire.Time(a[2]), Wire.Time(a[3]), int.Parse(a[4]), a[5] == "+");
                     }
                     return er("BadRequest", "неизвестный запрос");
                 }
@@ -280,14 +280,13 @@ namespace Logika.Emulation
         {
             string key = ch + ":" + ord + (idx.HasValue ? ":" + idx : "");
             var d = def(ch, ord, idx);
-            bool six = Meter is Logika6;
             if (d == null)
             {
-                return er("NotFound", six ? "нет такого параметра" : "параметр не найден");
+                return er("NotFound", "нет такого параметра");
             }
             if (d.Kind != TagKind.Write || writeProtected.Contains(key))
             {
-                return er("WriteProtected", six ? "не вводится: защита от изменения" : "защита от записи");
+                return er("WriteProtected", "не вводится: защита от изменения");
             }
             if (v != null)
             {
@@ -308,7 +307,7 @@ namespace Logika.Emulation
                 }
                 if (!good)
                 {
-                    return er("ArgumentError", six ? "значение вне допустимого диапазона" : "недопустимое значение");
+                    return er("ArgumentError", "значение вне допустимого диапазона");
                 }
                 string old = value(key, d);
                 values[key] = v;
@@ -406,23 +405,14 @@ namespace Logika.Emulation
             }).ToArray();
         }
 
-        string readArchive(ArchiveDef ad, int ch, DateTime from, DateTime to, int max, bool forward)
+        string readArchive(ArchiveDef ad, DateTime from, DateTime to, int max, bool forward)
         {
             var all = times(ad);
             var sel = Enumerable.Range(0, all.Count).Where(i => all[i] >= from && all[i] <= to).ToList();
             int cnt = Math.Min(max, 32);
             sel = forward ? sel.Take(cnt).ToList() : sel.Skip(Math.Max(0, sel.Count - cnt)).Reverse().ToList();
-            DateTime after;
-            if (forward)
-            {
-                DateTime edge = sel.Count > 0 ? all[sel.Last()] : to;
-                after = all.FirstOrDefault(t => t > edge);
-            }
-            else
-            {
-                DateTime edge = sel.Count > 0 ? all[sel.Last()] : from;
-                after = all.LastOrDefault(t => t < edge);
-            }
+            DateTime edge = sel.Count > 0 ? all[sel.Last()] : forward ? to : from;
+            DateTime after = forward ? all.FirstOrDefault(t => t > edge) : all.LastOrDefault(t => t < edge);
             // the SPT943rev3 keeps only the interval mark in its interval records
             bool markOnly = Meter == Meter.SPT943rev3 && ad.ArchiveType.IsIntervalArchive;
             var f = new List<string> { Wire.Time(after), (ad.ArchiveType.IsIntervalArchive ? fields(ad).Length : 2).ToString() };

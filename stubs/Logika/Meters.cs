@@ -140,8 +140,8 @@ namespace Logika.Meters
         public string EU { get; set; }
         public bool Oper { get; set; }
         public DateTime TimeStamp { get; set; }
-        public int? Index { get; set; }
-        public string DisplayFormat { get; set; }
+        public int? Index { get; }
+        public string DisplayFormat { get; }
     }
 
     public class DataTag6Container : Tag
@@ -296,8 +296,6 @@ namespace Logika.Meters
             }
             return ret;
         }
-
-        public override string ToString() => Caption;
     }
 
     public abstract class Logika4 : Meter
@@ -365,7 +363,8 @@ namespace Logika.Meters
 
         internal static string CodeOf(Type t) => t == null ? "s" : codes[Array.IndexOf(types, t)];
 
-        static string S(JsonElement row, int i) => row.GetArrayLength() > i ? row[i].GetString() : null;
+        // an optional column: null when missing or empty
+        static string S(JsonElement row, int i) => row.GetArrayLength() > i && row[i].GetString() != "" ? row[i].GetString() : null;
 
         internal static void Fill(Meter m)
         {
@@ -379,7 +378,7 @@ namespace Logika.Meters
             foreach (var r in md.GetProperty("tags").EnumerateArray())
             {
                 var kind = Enum.Parse<TagKind>(r[3].GetString());
-                string fmt = string.IsNullOrEmpty(S(r, 7)) ? null : S(r, 7);
+                string fmt = S(r, 7);
                 DataTagDef d;
                 if (m is Logika6)
                 {
@@ -413,7 +412,7 @@ namespace Logika.Meters
             {
                 ArchiveFieldDef f = m is Logika6 ? new ArchiveFieldDef6() : new ArchiveFieldDef4();
                 f.Init(ch(r, 1), ArchiveType.Parse(at), r[2].GetString(), r[6].GetString(), r[3].GetInt32(), r[4].GetString(),
-                    r[5].GetString(), string.IsNullOrEmpty(S(r, 7)) ? null : S(r, 7));
+                    r[5].GetString(), S(r, 7));
                 return f;
             })).ToArray();
 

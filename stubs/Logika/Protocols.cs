@@ -59,7 +59,25 @@ namespace Logika.Comms.Protocols
             }
         }
 
-        internal static string Text(object v) => v is byte[] || v is int[] ? Encode("", v) : Str(v);
+        // a typed field as text
+        internal static string Text(string f)
+        {
+            object v = Decode(f);
+            return v is byte[] || v is int[] ? Encode("", v) : Str(v);
+        }
+
+        // the first whole line in rx, taken out of it; null while there is none
+        internal static string TakeLine(List<byte> rx)
+        {
+            int eol = rx.IndexOf((byte)'\n');
+            if (eol < 0)
+            {
+                return null;
+            }
+            string line = Encoding.UTF8.GetString(rx.GetRange(0, eol).ToArray());
+            rx.RemoveRange(0, eol + 1);
+            return line;
+        }
     }
 
     public abstract class Protocol
@@ -71,13 +89,13 @@ namespace Logika.Comms.Protocols
         {
             if (c == null)
             {
-                throw new ECommException(ExcSeverity.Error, CommError.Protocol, "нет соединения");
+                throw new ECommException("нет соединения");
             }
             int id = System.Threading.Interlocked.Increment(ref seq);
             string[] f = c.Exchange(id + "\t" + string.Join("\t", parts.Select(Wire.Str))).Split('\t');
             if (f[0] != "OK" && f[0] != "ER")
             {
-                throw new ECommException(ExcSeverity.Error, CommError.Protocol);
+                throw new ECommException(ECommException.ProtocolError);
             }
             return f;
         }
@@ -87,7 +105,7 @@ namespace Logika.Comms.Protocols
             string[] f = Request(connection, parts);
             if (f[0] != "OK")
             {
-                throw new ECommException(ExcSeverity.Error, CommError.Protocol, f.Length > 2 ? f[2] : "ошибка протокола обмена");
+                throw new ECommException(f.Length > 2 ? f[2] : ECommException.ProtocolError);
             }
             return f;
         }
@@ -142,12 +160,23 @@ namespace Logika.Comms.Protocols
         }
 
         // ARCH reply: OK, next (or previous) record time, record width, then per record: time, interval mark, values
-        internal string[] ReadArchive(string archive, int channel, DateTime from, DateTime to, int max, bool forward, out DateTime after, out int width)
+        internal string[][] ReadArchive(string archive, DateTime from, DateTime to, int max, bool forward, out DateTime after)
         {
-            string[] f = Ask("ARCH", archive, channel, from, to, max, forward ? "+" : "-");
+            string[] f = Ask("ARCH", archive, from, to, max, forward ? "+" : "-");
             after = Wire.Time(f[1]);
-            width = int.Parse(f[2]);
-            return f.Skip(3).ToArray();
+            int w = int.Parse(f[2]) + 2;
+            var records = new List<string[]>();
+            for (int i = 3; i + w <= f.Length; i += w)
+            {
+                records.Add(f[i..(i + w)]);
+            }
+            return records.ToArray();
+        }
+
+        // the meter's reply fields to writing one tag
+        internal string[] Write(int channel, int ordinal, int? index, object value, bool oper)
+        {
+            return Request(connection, "WRITE", channel, ordinal, index, Wire.Encode("s", value), oper ? 1 : 0);
         }
     }
 }
@@ -197,13 +226,13 @@ namespace Logika.Comms.Protocols.M4
 
         public void SelectDeviceAndChannel(Logika4 meter, byte nt, M4_MeterChannel channel)
         {
-            Ask("SELECT", (int)channel);
+            Ask("SELECT");
         }
 
         // the meter switches its speed, then the line follows
         public void SetBusSpeed(Logika4 meter, byte nt, BaudRate baudRate, M4_MeterChannel channel)
         {
-            Ask("SPEED", (int)baudRate);
+            Ask("SPEED");
             if (connection is SerialConnection sc)
             {
                 sc.BaudRate = baudRate;
@@ -256,14 +285,14 @@ namespace Logika.Comms.Protocols.M4
         {
             return data.Select(d =>
             {
-                string[] f = Request(connection, "WRITE", d.channel, d.ordinal, "", Wire.Encode("s", d.value), d.oper ? 1 : 0);
+                string[] f = Write(d.channel, d.ordinal, null, d.value, d.oper);
                 return f[0] == "OK" ? (ErrorCode?)null : Enum.Parse<ErrorCode>(f[1]);
             }).ToArray();
         }
 
         public bool WriteParameterL4(Logika4L meter, byte nt, byte channel, int ordinal, string value, bool oper)
         {
-            string[] f = Request(connection, "WRITE", channel, ordinal, "", Wire.Encode("s", value), oper ? 1 : 0);
+            string[] f = Write(channel, ordinal, null, value, oper);
             flashCache.Remove(key(channel, ordinal));
             if (f[0] != "OK")
             {
@@ -276,18 +305,12 @@ namespace Logika.Comms.Protocols.M4
         public void readArchiveM4(Logika4M meter, byte nt, int partition, int channelMask, byte channel, M4ArchiveId archiveId,
             DateTime start, DateTime end, int maxRecords, out M4ArchiveRecord[] records, out DateTime next)
         {
-            string[] f = ReadArchive(archiveNames[(int)archiveId], channel, start, end, maxRecords, true, out next, out int w);
-            var list = new List<M4ArchiveRecord>();
-            for (int i = 0; i + w + 2 <= f.Length; i += w + 2)
+            records = ReadArchive(archiveNames[(int)archiveId], start, end, maxRecords, true, out next).Select(r => new M4ArchiveRecord
             {
-                list.Add(new M4ArchiveRecord
-                {
-                    dt = Wire.Time(f[i]),
-                    intervalMark = Wire.Time(f[i + 1]),
-                    values = f.Skip(i + 2).Take(w).Select(Wire.Decode).ToArray()
-                });
-            }
-            records = list.ToArray();
+                dt = Wire.Time(r[0]),
+                intervalMark = Wire.Time(r[1]),
+                values = r.Skip(2).Select(Wire.Decode).ToArray()
+            }).ToArray();
         }
     }
 }
@@ -319,7 +342,7 @@ namespace Logika.Comms.Protocols.SPBus
         {
             string[] f = ReadKeys(keys);
             int n = (f.Length - 1) / 3;
-            values = Enumerable.Range(0, n).Select(i => Wire.Text(Wire.Decode(f[1 + i * 3]))).ToArray();
+            values = Enumerable.Range(0, n).Select(i => Wire.Text(f[1 + i * 3])).ToArray();
             eus = Enumerable.Range(0, n).Select(i => f[3 + i * 3]).ToArray();
         }
 
@@ -337,7 +360,7 @@ namespace Logika.Comms.Protocols.SPBus
         // the meter's answer text: empty when written, its refusal otherwise
         public string writeTag(byte? src, byte? nt, string password, int channel, int ordinal, int? index, string value, bool oper)
         {
-            string[] f = Request(connection, "WRITE", channel, ordinal, index, Wire.Encode("s", value), oper ? 1 : 0);
+            string[] f = Write(channel, ordinal, index, value, oper);
             return f[0] == "OK" ? "" : f[2];
         }
 
@@ -357,35 +380,30 @@ namespace Logika.Comms.Protocols.SPBus
         public string[] readArchiveRecord(byte? src, byte? nt, string password, int archiveOrdinal, DateTime time,
             out DateTime recordTime, out DateTime previousTime)
         {
-            string[] f = ReadArchive("#" + archiveOrdinal, 0, DateTime.MinValue, time, 1, false, out previousTime, out int w);
-            if (f.Length < w + 2)
+            string[] r = ReadArchive("#" + archiveOrdinal, DateTime.MinValue, time, 1, false, out previousTime).FirstOrDefault();
+            if (r == null)
             {
                 recordTime = DateTime.MinValue;
                 previousTime = DateTime.MinValue;
                 return null;
             }
-            recordTime = Wire.Time(f[0]);
-            return f.Skip(2).Take(w).Select(x => Wire.Text(Wire.Decode(x))).ToArray();
+            recordTime = Wire.Time(r[0]);
+            return r.Skip(2).Select(Wire.Text).ToArray();
         }
 
         // event records from end back towards start, newest first; previousTime is the record before the oldest returned
         public ArchiveRecord[] readArchive(byte? src, byte? nt, string password, int channel, int archiveOrdinal, DateTime start, DateTime end,
             out bool dataRead, out DateTime oldestTime, out DateTime previousTime)
         {
-            string[] f = ReadArchive("#" + archiveOrdinal, channel, start, end, 32, false, out previousTime, out int w);
-            var list = new List<ArchiveRecord>();
-            for (int i = 0; i + w + 2 <= f.Length; i += w + 2)
+            var list = ReadArchive("#" + archiveOrdinal, start, end, 32, false, out previousTime).Select(r => new ArchiveRecord
             {
-                list.Add(new ArchiveRecord
-                {
-                    time = Wire.Time(f[i]),
-                    value = Wire.Text(Wire.Decode(f[i + 2])),
-                    eu = w > 1 ? Wire.Text(Wire.Decode(f[i + 3])) : ""
-                });
-            }
-            dataRead = list.Count > 0;
+                time = Wire.Time(r[0]),
+                value = Wire.Text(r[2]),
+                eu = r.Length > 3 ? Wire.Text(r[3]) : ""
+            }).ToArray();
+            dataRead = list.Length > 0;
             oldestTime = dataRead ? list.Last().time : DateTime.MinValue;
-            return list.ToArray();
+            return list;
         }
     }
 }
