@@ -1,4 +1,5 @@
-using System.Collections.Generic;
+using System;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace LocaleInpector
@@ -13,24 +14,16 @@ namespace LocaleInpector
 
     public static string CompareCore(string original, string translated)
     {
-      List<string> a = Find(original);
-      List<string> b = Find(translated);
-      if (string.Join(" ", a) != string.Join(" ", b))
+      if (!Find(original).SequenceEqual(Find(translated)))
       {
         return "Different placeholders";
       }
       return null;
     }
 
-    private static List<string> Find(string text)
+    private static string[] Find(string text)
     {
-      List<string> list = new List<string>();
-      foreach (Match m in m_placeholder.Matches(text))
-      {
-        list.Add(m.Value);
-      }
-      list.Sort(System.StringComparer.Ordinal);
-      return list;
+      return m_placeholder.Matches(text).Select(m => m.Value).OrderBy(x => x, StringComparer.Ordinal).ToArray();
     }
   }// PlaceholderExpressionsTest
 }// LocaleInpector
