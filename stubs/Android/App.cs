@@ -70,6 +70,7 @@ namespace Android.App
         protected virtual void OnPause() { }
         protected virtual void OnDestroy() { }
         protected virtual void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Intent data) { }
+        public virtual void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults) { }
         public virtual bool OnPrepareOptionsMenu(IMenu menu) => true;
         public virtual bool OnOptionsItemSelected(IMenuItem item) => false;
         public virtual void OnCreateContextMenu(IContextMenu menu, View v, IContextMenuContextMenuInfo menuInfo) { }
@@ -302,6 +303,8 @@ namespace Android.Support.V4.App
         public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => null;
         public virtual void OnHiddenChanged(bool hidden) { }
         public virtual void OnSaveInstanceState(Bundle outState) { }
+        public virtual void OnDestroy() { }
+        public FragmentActivity Activity { get; internal set; }
         internal View View;
         internal bool IsAdded, IsHidden;
         public bool IsVisible => IsAdded && !IsHidden && View != null && View.IsShown;
@@ -343,6 +346,7 @@ namespace Android.Support.V4.App
                 f.OnCreate(null);
             }
             f.ContainerId = containerId;
+            f.Activity = (FragmentActivity)owner;
             f.IsAdded = true;
             Added.Add(f);
             f.View = f.OnCreateView(new LayoutInflater(owner), container, null);
@@ -405,7 +409,12 @@ namespace Android.Support.V4.App
             {
                 char o = reverse ? (op == 'a' ? 'r' : op == 'r' ? 'a' : op == 'h' ? 's' : 'h') : op;
                 if (o == 'a') fm.Attach(f, container);
-                else if (o == 'r') fm.Detach(f);
+                else if (o == 'r')
+                {
+                    // a fragment removed for good (not kept by the back stack) is destroyed
+                    fm.Detach(f);
+                    if (reverse || !toBackStack) f.OnDestroy();
+                }
                 else fm.SetHidden(f, o == 'h');
             }
         }
@@ -415,6 +424,12 @@ namespace Android.Support.V4.App
     {
         FragmentManager fm;
         public FragmentManager SupportFragmentManager => fm ??= new FragmentManager(this);
+
+        protected override void OnDestroy()
+        {
+            foreach (var f in SupportFragmentManager.Added.ToList()) f.OnDestroy();
+            base.OnDestroy();
+        }
 
         public override void OnBackPressed()
         {

@@ -202,10 +202,11 @@ namespace Android.Hardware.Usb
             return new byte[] { 18, 1, 0x00, 0x02, (byte)(v == 0x0483 ? 2 : 0), 0, 0, 64, (byte)v, (byte)(v >> 8), (byte)p, (byte)(p >> 8), (byte)bcd, (byte)(bcd >> 8), 1, 2, 0, 1 };
         }
 
-        // GET_DESCRIPTOR for a string answers from the device's strings; other requests are accepted.
+        // GET_DESCRIPTOR for a string answers from the device's strings; a PL2303 stalls a vendor request other than
+        // its register read/write (01h); other requests are accepted.
         public int ControlTransfer(UsbAddressing requestType, int request, int value, int index, byte[] buffer, int length, int timeout)
         {
-            if (!Live) return -1;
+            if (!Live || (device.VendorId == 0x067B && ((int)requestType & 0x60) == 0x40 && request != 1)) return -1;
             if (((int)requestType & 0x80) == 0 || request != 6 || (value >> 8) != 3) return buffer == null ? 0 : length;
             int i = value & 0xFF;
             byte[] body = i == 0 ? new byte[] { 0x09, 0x04 } : i == 1 ? Encoding.Unicode.GetBytes(device.Manufacturer ?? "") : i == 2 ? Encoding.Unicode.GetBytes(device.Product ?? "") : null;

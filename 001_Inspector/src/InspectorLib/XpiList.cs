@@ -55,7 +55,7 @@ namespace LocaleInpector
     {
       string newRef = PoEntry.FormatRef(path);
       string[] xpath = newRef.Split('/');
-      xpath[1] = this.Locale.Length == 0 ? "en-US" : this.Locale;
+      xpath[xpath[0] == "chrome" ? 3 : 1] = this.Locale.Length == 0 ? "en-US" : this.Locale;
       path = string.Join("/", xpath);
 
       for (int i = 0; i < this.Count; i++)
@@ -186,7 +186,7 @@ namespace LocaleInpector
       if (list.Count > 0) return list;
 
       string[] sa = locales[0].Split('/');
-      FindLocaleFiles2(locales, sa[1], list);
+      FindLocaleFiles2(locales, sa[sa[0] == "chrome" ? 3 : 1], list);
       if (list.Count > 0) return list;
 
       return list;

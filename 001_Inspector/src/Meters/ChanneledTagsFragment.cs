@@ -34,13 +34,18 @@ namespace Inspector
         System.Timers.Timer timer;
         const int VISIBLE_TAGS_UPDATE_INTERVAL = 1000;
 
-        internal readonly MainActivity mainActivity;
+        internal MainActivity mainActivity;
         internal Meter meter { get; private set; }
         internal TagKind[] tagKinds { get; private set; }
         internal List<ChView> channelViews = new List<ChView>();
         int ActivePage = 0;
         DateTime lastVisUpdate;
         const int MAX_BKG_UPDATE_PACK = 16;
+
+        // для восстановления фрагмента системой
+        public ChanneledTagsFragment() : this(null)
+        {
+        }
 
         public ChanneledTagsFragment(MainActivity ma)
         {
@@ -69,6 +74,7 @@ namespace Inspector
             base.OnCreate(savedInstanceState);
             if (savedInstanceState != null)
             {
+                mainActivity = (MainActivity)Activity;
                 meter = Meter.FromTypeString(savedInstanceState.GetString("Meter"));
                 string[] nTagKinds = savedInstanceState.GetStringArray("tagKinds");
                 tagKinds = nTagKinds.Select(x => (TagKind)System.Enum.Parse(typeof(TagKind), x)).ToArray();
@@ -92,6 +98,14 @@ namespace Inspector
             timer.AutoReset = false;
             timer.Elapsed += Timer_Elapsed;
             timer.Enabled = true;
+        }
+
+        public override void OnDestroy()
+        {
+            // фрагмент убран - таймер больше не перезапускается
+            timer.Elapsed -= Timer_Elapsed;
+            timer.Dispose();
+            base.OnDestroy();
         }
 
         public static int channel6sorter(ChannelDef a, ChannelDef b)

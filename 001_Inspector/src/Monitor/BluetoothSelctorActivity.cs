@@ -32,6 +32,8 @@ namespace Inspector
         public static ProgressBar progressBar;
         public static BluetoothSelectorActivity bluetoothSelectorActivity;
         public static Android.Support.Design.Widget.FloatingActionButton FAB;
+        const int PERMISSIONS_CODE = 43;
+        BroadcastReceiver registeredReceiver;
 
 
         protected override void OnCreate(Bundle savedInstanceState)
@@ -44,6 +46,7 @@ namespace Inspector
 
             var btScanResults = new List<BluetoothDevice>();
             var receiver = new BroadcastBtReciever();
+            var permissions = new List<string>();
 
             bluetoothAdapter = BluetoothAdapter.DefaultAdapter;
 
@@ -53,11 +56,11 @@ namespace Inspector
 
                 if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.AccessCoarseLocation) != Permission.Granted)
                 {
-                    ActivityCompat.RequestPermissions(this, new string[] { Android.Manifest.Permission.AccessCoarseLocation }, 43);
+                    permissions.Add(Android.Manifest.Permission.AccessCoarseLocation);
                 }
                 if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.AccessFineLocation) != Permission.Granted)
                 {
-                    ActivityCompat.RequestPermissions(this, new string[] { Android.Manifest.Permission.AccessFineLocation }, 44);
+                    permissions.Add(Android.Manifest.Permission.AccessFineLocation);
                 }
 
                 // Проверка разрешений на использование bluetooth (стоковый функционал)
@@ -65,31 +68,36 @@ namespace Inspector
                 {
                     if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.Bluetooth) != Permission.Granted)
                     {
-                        ActivityCompat.RequestPermissions(this, new string[] { Android.Manifest.Permission.Bluetooth }, 45);
+                        permissions.Add(Android.Manifest.Permission.Bluetooth);
                     }
                     if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.BluetoothAdmin) != Permission.Granted)
                     {
-                        ActivityCompat.RequestPermissions(this, new string[] { Android.Manifest.Permission.BluetoothAdmin }, 46);
+                        permissions.Add(Android.Manifest.Permission.BluetoothAdmin);
                     }
                     if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.BluetoothPrivileged) != Permission.Granted)
                     {
-                        ActivityCompat.RequestPermissions(this, new string[] { Android.Manifest.Permission.BluetoothPrivileged }, 47);
+                        permissions.Add(Android.Manifest.Permission.BluetoothPrivileged);
                     }
                 }
                 else
                 {
                     if (ContextCompat.CheckSelfPermission(this, "android.permission.BLUETOOTH_SCAN") != Permission.Granted)
                     {
-                        ActivityCompat.RequestPermissions(this, new string[] { "android.permission.BLUETOOTH_SCAN" }, 48);
+                        permissions.Add("android.permission.BLUETOOTH_SCAN");
                     }
                     if (ContextCompat.CheckSelfPermission(this, "android.permission.BLUETOOTH_CONNECT") != Permission.Granted)
                     {
-                        ActivityCompat.RequestPermissions(this, new string[] { "android.permission.BLUETOOTH_CONNECT" }, 49);
+                        permissions.Add("android.permission.BLUETOOTH_CONNECT");
                     }
                     if (ContextCompat.CheckSelfPermission(this, "android.permission.BLUETOOTH_ADVERTISE") != Permission.Granted)
                     {
-                        ActivityCompat.RequestPermissions(this, new string[] { "android.permission.BLUETOOTH_ADVERTISE" }, 50);
+                        permissions.Add("android.permission.BLUETOOTH_ADVERTISE");
                     }
+                }
+                // все недостающие разрешения - одним запросом: пока первый запрос не отвечен, следующие отбрасываются
+                if (permissions.Count > 0)
+                {
+                    ActivityCompat.RequestPermissions(this, permissions.ToArray(), PERMISSIONS_CODE);
                 }
 
                 //Получение списка сопряжённых bluetooth-устройств
@@ -110,7 +118,8 @@ namespace Inspector
 
 
 
-            bool discovery = bluetoothAdapter.StartDiscovery();
+            // при запросе разрешений поиск начнется после ответа на него (OnRequestPermissionsResult)
+            bool discovery = permissions.Count == 0 && bluetoothAdapter.StartDiscovery();
             //Поиск bluetooth-устройств
 
 
@@ -179,6 +188,7 @@ namespace Inspector
             filter.AddAction(BluetoothAdapter.ActionDiscoveryStarted); // начало поиска
 
             RegisterReceiver(receiver, filter);
+            registeredReceiver = receiver;
 
 
             BluetoothListView.ItemClick += (object sender, AdapterView.ItemClickEventArgs e) =>
@@ -208,6 +218,24 @@ namespace Inspector
                 {
                 }
             };
+        }
+
+        public override void OnRequestPermissionsResult(int requestCode, string[] permissions, [GeneratedEnum] Permission[] grantResults)
+        {
+            base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
+            if (requestCode == PERMISSIONS_CODE)
+            {
+                bluetoothAdapter.StartDiscovery();
+            }
+        }
+
+        protected override void OnDestroy()
+        {
+            if (registeredReceiver != null)
+            {
+                UnregisterReceiver(registeredReceiver);
+            }
+            base.OnDestroy();
         }
 
         //-----------------------------------

@@ -19,7 +19,7 @@ namespace LocaleInpector {
                 if(arg[0] != '/') return false;
                 arg = arg.Substring(1);
 
-                string[] arr = arg.Split(':');
+                string[] arr = arg.Split(new char[] {':'}, 2);
                 if(arr.Length == 1) {
                     bool off;
                     if(arg.EndsWith("+")) off = true;

@@ -73,7 +73,7 @@ namespace LocaleInpector {
                 } else if(value.IndexOf('\'') == -1) {
                     value = "'" + value + "'";
                 } else {
-                    value = QUOTE + value.Replace(QUOTE, "&quote;") + QUOTE;
+                    value = QUOTE + value.Replace(QUOTE, "&quot;") + QUOTE;
                 }
                 newData.Add(pair.Key, value);
             }

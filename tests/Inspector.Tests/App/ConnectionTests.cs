@@ -163,7 +163,8 @@ namespace Inspector.Tests.App
                 Assert.Contains("buttons: [Ок] [Отмена]", screen);
                 Assert.Contains("[Ок] (disabled)", app.Run("type EditText Котельная"));
                 Assert.Contains("[Ок] (disabled)", app.Run("type EditText"));
-                app.Run("type EditText Узел", "dialog Ок", "back");
+                Assert.Contains("1: Узел | Bluetooth: " + BtAddress, app.Run("type EditText Узел", "dialog Ок"));
+                app.Run("back");
                 Assert.Contains("1: Узел | Bluetooth: " + BtAddress, app.Run("menu Подключиться"));
                 Assert.Contains("\"name\":\"Узел\"", SavedJson(app));
             }

@@ -46,6 +46,18 @@ namespace Inspector.Tests.App
             return int.Parse(Regex.Match(screen, @"MyExpandableListView: rows \d+-\d+ of (\d+)").Groups[1].Value);
         }
 
+        // Timers waiting to fire, the fewest seen over 200 ms (a timer firing at that moment is not counted).
+        static long ActiveTimers()
+        {
+            long fewest = long.MaxValue;
+            for (int i = 0; i < 10; i++)
+            {
+                fewest = Math.Min(fewest, Timer.ActiveCount);
+                Thread.Sleep(20);
+            }
+            return fewest;
+        }
+
         static string Genitive(DateTime t) => t.Day + " " + ru.DateTimeFormat.MonthGenitiveNames[t.Month - 1];
 
         [Fact]
@@ -71,6 +83,14 @@ namespace Inspector.Tests.App
                 Assert.InRange(Value(Until(app, x => !x.Contains("·")), "t1"), 54.6, 55.8);
                 app.Run("menu Настройки");
                 Assert.Contains("0: ИД | идентификатор прибора | 943-ЦТП-4", Until(app, x => x.Contains("943-ЦТП-4")));
+
+                // a replaced screen's refresh timer stops
+                long timers = ActiveTimers();
+                for (int i = 0; i < 4; i++)
+                {
+                    app.Run("menu Текущие значения", "menu Настройки");
+                }
+                Assert.InRange(ActiveTimers() - timers, -2, 2);
             }
         }
 

@@ -57,8 +57,8 @@ namespace Inspector.Tests.LocaleSync
             using (var run = new LocaleSyncRun())
             {
                 LocaleSyncRun.Write(run.Original("a.properties"), "# ***** BEGIN LICENSE BLOCK *****\n# Contributor(s):\n#   First\n#\n# ***** END LICENSE BLOCK *****\nk=v\n");
-                run.Run("/contributors:Ann Lee;Bob");
-                Assert.Equal("# ***** BEGIN LICENSE BLOCK *****\n# Contributor(s):\n#   First\n#   Ann Lee\n#   Bob\n#\n# ***** END LICENSE BLOCK *****\nk=v\n", File.ReadAllText(run.Target("a.properties")));
+                run.Run("/contributors:Ann Lee <mailto:ann@example.org>;Bob");
+                Assert.Equal("# ***** BEGIN LICENSE BLOCK *****\n# Contributor(s):\n#   First\n#   Ann Lee <mailto:ann@example.org>\n#   Bob\n#\n# ***** END LICENSE BLOCK *****\nk=v\n", File.ReadAllText(run.Target("a.properties")));
             }
         }
 

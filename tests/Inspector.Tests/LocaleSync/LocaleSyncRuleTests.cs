@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Text;
 using LocaleInpector;
 using Xunit;
@@ -107,6 +108,38 @@ namespace Inspector.Tests.LocaleSync
             Assert.Null(MalformedEntityTest.CompareCore("\"A\"", "\"B &amp; &#037; &#x41; &brand.name;\""));
             Assert.Equal("Malformed entity", MalformedEntityTest.CompareCore("\"A and B\"", "\"A & B\""));
             Assert.Equal("Malformed entity", MalformedEntityTest.CompareCore("\"A\"", "\"&brand\""));
+        }
+
+        [Fact]
+        public void SavePoMergesTheLocaleOfAChromePackageArchive()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "ls-po-" + System.Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                string xpi = Path.Combine(dir, "app.xpi");
+                using (ZipArchive zip = ZipFile.Open(xpi, ZipArchiveMode.Create))
+                using (var writer = new StreamWriter(zip.CreateEntry("chrome/app/locale/fr/a.dtd").Open()))
+                {
+                    writer.Write("<!ENTITY q \"Quote\">\n<!ENTITY k \"Keep\">\n");
+                }
+                var translations = new Dictionary<string, Dictionary<string, string>>
+                {
+                    ["chrome/app/locale/fr/a.dtd"] = new Dictionary<string, string> { ["q"] = "Say \"hi\", it's" }
+                };
+                string po = Path.Combine(dir, "out.zip");
+                Merge.SavePo(translations, xpi, po);
+
+                using (ZipArchive zip = ZipFile.OpenRead(po))
+                using (var reader = new StreamReader(zip.GetEntry("chrome/app/locale/fr/a.dtd").Open()))
+                {
+                    Assert.Equal("<!ENTITY q \"Say &quot;hi&quot;, it's\">\n<!ENTITY k \"Keep\">\n", reader.ReadToEnd());
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
         }
 
         [Fact]

@@ -29,7 +29,7 @@ namespace Inspector {
 		internal List<ChView> channelViews = new List<ChView>();
 		int ActivePage = -1;
 		int visibleRowsCount;
-		internal readonly MainActivity mainActivity;
+		internal MainActivity mainActivity;
 
 		public class ChView
 		{
@@ -67,6 +67,7 @@ namespace Inspector {
 		{
 			base.OnCreate(savedInstanceState);
 			if ( savedInstanceState != null ) {
+				mainActivity = (MainActivity)Activity;
 				Meter newMeter = Meter.FromTypeString(savedInstanceState.GetString("Meter"));
 				string arName = savedInstanceState.GetString("Archive");
 				string chName = savedInstanceState.GetString("Channel");

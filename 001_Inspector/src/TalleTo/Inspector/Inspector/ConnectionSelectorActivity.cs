@@ -216,7 +216,7 @@ namespace Inspector
                         newConnection.timeout = 500;
 
                         string connection = newConnection.SerializeJson();
-                        namedConnections[info.Position] = newConnection;
+                        connectionAdapter.EditData(info.Position, newConnection);
                         MainActivity.SetAllConnections(this, namedConnections);
                     });
 
@@ -293,7 +293,7 @@ namespace Inspector
                         else if (requestCode == EDIT_CODE)
                         {
                             int chosenIndex = data.GetIntExtra("index", -1);
-                            namedConnections[chosenIndex] = newConnection;
+                            connectionAdapter.EditData(chosenIndex, newConnection);
                         }
                     } else if (requestCode == BLUETOOTH_CODE)
                     {

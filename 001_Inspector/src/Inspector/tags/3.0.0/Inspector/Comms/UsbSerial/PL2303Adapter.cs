@@ -85,9 +85,9 @@ namespace Inspector.Comms.UsbSerial
         protected override void PurgeHw(bool rx, bool tx)
         {
             if (rx)
-                Control(REQTYPE_VENDOR_OUT, FLUSH_RX_REQUEST, 0, 0, null);
+                VendorOut(FLUSH_RX_REQUEST, 0);
             if (tx)
-                Control(REQTYPE_VENDOR_OUT, FLUSH_TX_REQUEST, 0, 0, null);
+                VendorOut(FLUSH_TX_REQUEST, 0);
         }
 
         protected override int ReadHw(byte[] dest, int timeout)
