@@ -45,7 +45,7 @@ namespace Inspector
             progressBar = FindViewById<ProgressBar>(Resource.Id.BluetoothProgressBar);
 
             var btScanResults = new List<BluetoothDevice>();
-            var receiver = new BroadcastBtReciever();
+            var receiver = new BroadcastBtReceiver();
             var permissions = new List<string>();
 
             bluetoothAdapter = BluetoothAdapter.DefaultAdapter;
@@ -64,7 +64,7 @@ namespace Inspector
                 }
 
                 // Проверка разрешений на использование bluetooth (стоковый функционал)
-                if ((int)Build.VERSION.SdkInt < 30)
+                if (Build.VERSION.SdkInt < BuildVersionCodes.R)
                 {
                     if (ContextCompat.CheckSelfPermission(this, Android.Manifest.Permission.Bluetooth) != Permission.Granted)
                     {
@@ -139,17 +139,17 @@ namespace Inspector
                     LocationManager manager = GetSystemService(LocationService) as LocationManager;
                     if (!manager.IsProviderEnabled(LocationManager.GpsProvider))
                     {
-                        Android.App.AlertDialog.Builder deleteAlert = new Android.App.AlertDialog.Builder(this);
-                        deleteAlert.SetTitle("Внимание!");
-                        deleteAlert.SetMessage("Для корректного поиска устройств Bluetooth приложению требуется разрешение на использование GPS.");
-                        deleteAlert.SetCancelable(false);
-                        deleteAlert.SetPositiveButton("Ок", (sender1, e1) =>
+                        Android.App.AlertDialog.Builder gpsAlert = new Android.App.AlertDialog.Builder(this);
+                        gpsAlert.SetTitle("Внимание!");
+                        gpsAlert.SetMessage("Для корректного поиска устройств Bluetooth приложению требуется разрешение на использование GPS.");
+                        gpsAlert.SetCancelable(false);
+                        gpsAlert.SetPositiveButton("Ок", (sender1, e1) =>
                         {
                             Intent intent = new Intent(Android.Provider.Settings.ActionLocationSourceSettings);
                             StartActivity(intent);
                         });
 
-                        deleteAlert.Create().Show();
+                        gpsAlert.Create().Show();
                     }
                 }
             };
@@ -165,16 +165,16 @@ namespace Inspector
                 LocationManager manager = GetSystemService(LocationService) as LocationManager;
                 if (!manager.IsProviderEnabled(LocationManager.GpsProvider))
                 {
-                    Android.App.AlertDialog.Builder deleteAlert = new Android.App.AlertDialog.Builder(this);
-                    deleteAlert.SetTitle("Внимание!");
-                    deleteAlert.SetMessage("Для корректного поиска устройств Bluetooth приложению требуется разрешение на использование GPS.");
-                    deleteAlert.SetCancelable(false);
-                    deleteAlert.SetPositiveButton("Ок", (sender1, e1) =>
+                    Android.App.AlertDialog.Builder gpsAlert = new Android.App.AlertDialog.Builder(this);
+                    gpsAlert.SetTitle("Внимание!");
+                    gpsAlert.SetMessage("Для корректного поиска устройств Bluetooth приложению требуется разрешение на использование GPS.");
+                    gpsAlert.SetCancelable(false);
+                    gpsAlert.SetPositiveButton("Ок", (sender1, e1) =>
                     {
                         Intent intent = new Intent(Android.Provider.Settings.ActionLocationSourceSettings);
                         StartActivity(intent);
                     });
-                    deleteAlert.Create().Show();
+                    gpsAlert.Create().Show();
                 }
                 
             }
@@ -196,7 +196,6 @@ namespace Inspector
                 try
                 {
                     var selectedDevice = btViewAdapter[(int)e.Id];
-                    string macAddres = selectedDevice.Address;
                     InspectorApp.selectedBluetoothDevice = selectedDevice;
                     selectedDevice.CreateBond();
                     while (selectedDevice.BondState != Bond.Bonded)
@@ -259,7 +258,7 @@ namespace Inspector
         //-----------------------------------
         
         [BroadcastReceiver]
-        class BroadcastBtReciever : BroadcastReceiver
+        class BroadcastBtReceiver : BroadcastReceiver
         {
             public override void OnReceive(Context context, Intent intent)
             {

@@ -14,10 +14,10 @@ namespace Inspector
         private List<BluetoothDevice> devices;
         private List<string> addresses;
 
-        public BluetoothViewAdapter(Context c, List<BluetoothDevice> conns, List<string> savedAddresses)
+        public BluetoothViewAdapter(Context c, List<BluetoothDevice> devices, List<string> savedAddresses)
         {
             ctx = c;
-            devices = conns;
+            this.devices = devices;
             addresses = savedAddresses;
         }
 
@@ -45,19 +45,19 @@ namespace Inspector
         public override View GetView(int position, View convertView, ViewGroup parent)
         {
             View row = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.btview, parent, false);
-            TextView txtView = row.FindViewById<TextView>(Resource.Id.Name_of_conection);
-            TextView txtView2 = row.FindViewById<TextView>(Resource.Id.Description_of_conection);
-            txtView.Text = devices[position].Name;
-            txtView2.Text = devices[position].Address;
+            TextView nameView = row.FindViewById<TextView>(Resource.Id.Name_of_conection);
+            TextView descriptionView = row.FindViewById<TextView>(Resource.Id.Description_of_conection);
+            nameView.Text = devices[position].Name;
+            descriptionView.Text = devices[position].Address;
             if (IsEnabled(position))
             {
-                row.SetBackgroundColor(new Android.Graphics.Color(255, 255, 255));
-                txtView.SetTextColor(new Android.Graphics.Color(0, 0, 0));
+                row.SetBackgroundColor(Color.White);
+                nameView.SetTextColor(Color.Black);
             }
             else
             {
-                row.SetBackgroundColor(new Android.Graphics.Color(224, 224, 224));
-                txtView.SetTextColor(new Android.Graphics.Color(128, 128, 128));
+                row.SetBackgroundColor(new Color(224, 224, 224));
+                nameView.SetTextColor(Color.Gray);
             }
             return row;
         }
@@ -66,7 +66,7 @@ namespace Inspector
         {
             try
             {
-                return (int)devices[position].BluetoothClass.MajorDeviceClass == 7936 && devices[position].Type == BluetoothDeviceType.Classic;
+                return devices[position].BluetoothClass.MajorDeviceClass == MajorDeviceClass.Uncategorized && devices[position].Type == BluetoothDeviceType.Classic;
             }
             catch
             {

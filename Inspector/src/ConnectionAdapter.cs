@@ -40,11 +40,11 @@ namespace Inspector
         public override View GetView(int position, View convertView, ViewGroup parent)
         {
             View row = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.btview, parent, false);
-            TextView txtView = row.FindViewById<TextView>(Resource.Id.Name_of_conection);
-            TextView txtView2 = row.FindViewById<TextView>(Resource.Id.Description_of_conection);
+            TextView nameView = row.FindViewById<TextView>(Resource.Id.Name_of_conection);
+            TextView descriptionView = row.FindViewById<TextView>(Resource.Id.Description_of_conection);
             string portStr = namedConnections[position].port < 1 ? "" : ":" + namedConnections[position].port.ToString();
-            txtView.Text = namedConnections[position].name;
-            txtView2.Text = namedConnections[position].type + ": " + namedConnections[position].adr + portStr;
+            nameView.Text = namedConnections[position].name;
+            descriptionView.Text = namedConnections[position].type + ": " + namedConnections[position].adr + portStr;
             return row;
         }
 

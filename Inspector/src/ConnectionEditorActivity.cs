@@ -30,8 +30,8 @@ namespace Inspector
             SetContentView(Resource.Layout.activity_connection_edit);
 
             Spinner SpinType = FindViewById<Spinner>(Resource.Id.SpinnerType);
-            string[] ConnectionTypes = new string[] { (string)MainActivity.ConnectionNames[ConnectionType.TcpConnection],
-                                                (string)MainActivity.ConnectionNames[ConnectionType.UdpConnection] };
+            string[] ConnectionTypes = new string[] { MainActivity.ConnectionNames[ConnectionType.TcpConnection],
+                                                MainActivity.ConnectionNames[ConnectionType.UdpConnection] };
 
             var adapter = new ArrayAdapter<string>(this, Resource.Layout.support_simple_spinner_dropdown_item, ConnectionTypes);
             SpinType.Adapter = adapter;
@@ -59,8 +59,8 @@ namespace Inspector
 
             Button ConfirmButton = FindViewById<Button>(Resource.Id.Button_ok);
 
-            bool ipSectVisibility = ConnectionTypes[SpinType.SelectedItemPosition] == (string)MainActivity.ConnectionNames[ConnectionType.TcpConnection] ||
-                                    ConnectionTypes[SpinType.SelectedItemPosition] == (string)MainActivity.ConnectionNames[ConnectionType.UdpConnection];
+            bool ipSectVisibility = ConnectionTypes[SpinType.SelectedItemPosition] == MainActivity.ConnectionNames[ConnectionType.TcpConnection] ||
+                                    ConnectionTypes[SpinType.SelectedItemPosition] == MainActivity.ConnectionNames[ConnectionType.UdpConnection];
 
             List<String> connectionNamesForCheck = MainActivity.GetAllConnectionNames(this);
             if (toEdit)
@@ -127,7 +127,7 @@ namespace Inspector
 
                 if (!Success) return;
 
-                NamedConnection conectionData = new NamedConnection()
+                NamedConnection connectionData = new NamedConnection()
                 {
                     type = ConnectionTypes[SpinType.SelectedItemPosition],
                     name = NameText.Text,
@@ -136,7 +136,7 @@ namespace Inspector
                     timeout = SlowChannelCheckBox.Checked ? 10000 : 3000
                 };
 
-                string returnData = conectionData.SerializeJson();
+                string returnData = connectionData.SerializeJson();
 
                 Intent returnIntent = new Intent();
                 if (toEdit) returnIntent.PutExtra("index", ind);

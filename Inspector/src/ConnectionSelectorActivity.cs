@@ -24,7 +24,7 @@ namespace Inspector
         private List<NamedConnection> namedConnections;
         private ConnectionAdapter connectionAdapter;
         private Android.Graphics.Drawables.Drawable drwUSB, drwUSBdis, drwLAN, drwBT, drwBTdis;
-        private String BroadcastADR, BroadcastINFO;
+        private String pendingAddress, pendingConnection;
 
         const int SELECTOR_CODE = 1000;
         const int CONNECTOR_CODE = 1001;
@@ -51,25 +51,25 @@ namespace Inspector
             drwBT = ContextCompat.GetDrawable(this, Resource.Drawable.ic_bt);
             drwBTdis = ContextCompat.GetDrawable(this, Resource.Drawable.ic_bt_disabled);
 
-            var button1 = FindViewById<Button>(Resource.Id.buttonFast);
-            var button2 = FindViewById<Button>(Resource.Id.buttonFind);
-            var button3 = FindViewById<Button>(Resource.Id.buttonCreate);
+            var buttonFast = FindViewById<Button>(Resource.Id.buttonFast);
+            var buttonFind = FindViewById<Button>(Resource.Id.buttonFind);
+            var buttonCreate = FindViewById<Button>(Resource.Id.buttonCreate);
 
-            button3.SetCompoundDrawablesRelativeWithIntrinsicBounds(drwableStart: null, drwableTop: null, drwableEnd: drwLAN, drwableBottom: null);
+            buttonCreate.SetCompoundDrawablesRelativeWithIntrinsicBounds(start: null, top: null, end: drwLAN, bottom: null);
 
             // Определяем возможность подключения по USB
             if (InspectorApp.Instance.GetSupportedUSBDevice() == null)
             {
-                button1.Enabled = false;
-                button1.SetCompoundDrawablesRelativeWithIntrinsicBounds(drwableStart: null, drwableTop: null, drwableEnd: drwUSBdis, drwableBottom: null);
+                buttonFast.Enabled = false;
+                buttonFast.SetCompoundDrawablesRelativeWithIntrinsicBounds(start: null, top: null, end: drwUSBdis, bottom: null);
             }
             else
             {
-                button1.Enabled = true;
-                button1.SetCompoundDrawablesRelativeWithIntrinsicBounds(drwableStart: null, drwableTop: null, drwableEnd: drwUSB, drwableBottom: null);
+                buttonFast.Enabled = true;
+                buttonFast.SetCompoundDrawablesRelativeWithIntrinsicBounds(start: null, top: null, end: drwUSB, bottom: null);
             }
 
-            button1.Click += delegate
+            buttonFast.Click += delegate
             {
                 var fastConnection = new NamedConnection();
                 fastConnection.type = MainActivity.ConnectionNames[ConnectionType.OpticalPortConnection];
@@ -87,16 +87,16 @@ namespace Inspector
             // Определяем возможность подключения по Bluethooth
             if (BluetoothAdapter.DefaultAdapter == null)
             {
-                button2.Enabled = false;
-                button2.SetCompoundDrawablesRelativeWithIntrinsicBounds(drwableStart: null, drwableTop: null, drwableEnd: drwBTdis, drwableBottom: null);
+                buttonFind.Enabled = false;
+                buttonFind.SetCompoundDrawablesRelativeWithIntrinsicBounds(start: null, top: null, end: drwBTdis, bottom: null);
             }
             else
             {
-                button2.Enabled = true;
-                button2.SetCompoundDrawablesRelativeWithIntrinsicBounds(drwableStart: null, drwableTop: null, drwableEnd: drwBT, drwableBottom: null);
+                buttonFind.Enabled = true;
+                buttonFind.SetCompoundDrawablesRelativeWithIntrinsicBounds(start: null, top: null, end: drwBT, bottom: null);
             }
 
-            button2.Click += delegate
+            buttonFind.Click += delegate
             {
                 if (BluetoothAdapter.DefaultAdapter.IsEnabled)
                 {
@@ -104,12 +104,12 @@ namespace Inspector
                     StartActivityForResult(btSelector, BLUETOOTH_CODE);
                 } else
                 {
-                    var turnOnBlueooth = new Intent(BluetoothAdapter.ActionRequestEnable);
-                    StartActivityForResult(turnOnBlueooth, SELECTOR_CODE);
+                    var turnOnBluetooth = new Intent(BluetoothAdapter.ActionRequestEnable);
+                    StartActivityForResult(turnOnBluetooth, SELECTOR_CODE);
                 }
             };
 
-            button3.Click += delegate
+            buttonCreate.Click += delegate
             {
                 Intent connectionEditor = new Intent(this, typeof(ConnectionEditorActivity));
                 StartActivityForResult(connectionEditor, ADD_CODE);
@@ -151,10 +151,10 @@ namespace Inspector
                         Finish();
                     } else
                     {
-                        var turnOnBlueoothConnector = new Intent(BluetoothAdapter.ActionRequestEnable);
-                        BroadcastADR = connectionData.adr;
-                        BroadcastINFO = connection;
-                        StartActivityForResult(turnOnBlueoothConnector, CONNECTOR_CODE);
+                        var turnOnBluetooth = new Intent(BluetoothAdapter.ActionRequestEnable);
+                        pendingAddress = connectionData.adr;
+                        pendingConnection = connection;
+                        StartActivityForResult(turnOnBluetooth, CONNECTOR_CODE);
                     }
                 }
                 else
@@ -215,7 +215,6 @@ namespace Inspector
                         newConnection.name = inputName.Text;
                         newConnection.timeout = 500;
 
-                        string connection = newConnection.SerializeJson();
                         connectionAdapter.EditData(info.Position, newConnection);
                         MainActivity.SetAllConnections(this, namedConnections);
                     });
@@ -251,13 +250,13 @@ namespace Inspector
                 {
                     try
                     {
-                        InspectorApp.selectedBluetoothDevice = BluetoothAdapter.DefaultAdapter.BondedDevices.First(x => x.Address == BroadcastADR);
+                        InspectorApp.selectedBluetoothDevice = BluetoothAdapter.DefaultAdapter.BondedDevices.First(x => x.Address == pendingAddress);
                     }
                     catch { return; }
 
-                    Intent droppedData = new Intent();
-                    droppedData.PutExtra("data_connection", BroadcastINFO);
-                    SetResult(Result.Ok, droppedData);
+                    Intent resultData = new Intent();
+                    resultData.PutExtra("data_connection", pendingConnection);
+                    SetResult(Result.Ok, resultData);
                     Finish();
                 } else if (requestCode == SELECTOR_CODE)
                 {
@@ -285,9 +284,9 @@ namespace Inspector
                         {
                             if (saveFlag) namedConnections.Add(newConnection);
 
-                            Intent droppedData = new Intent();
-                            droppedData.PutExtra("data_connection", newConnection.SerializeJson());
-                            SetResult(Result.Ok, droppedData);
+                            Intent resultData = new Intent();
+                            resultData.PutExtra("data_connection", newConnection.SerializeJson());
+                            SetResult(Result.Ok, resultData);
                             Finish();
                         }
                         else if (requestCode == EDIT_CODE)
@@ -339,9 +338,9 @@ namespace Inspector
                             namedConnections.Add(newConnection);
                             MainActivity.SetAllConnections(this, namedConnections);
 
-                            Intent dData = new Intent();
-                            dData.PutExtra("data_connection", nConnection);
-                            SetResult(Result.Ok, dData);
+                            Intent resultData = new Intent();
+                            resultData.PutExtra("data_connection", nConnection);
+                            SetResult(Result.Ok, resultData);
                             Finish();
                         });
 
@@ -357,9 +356,9 @@ namespace Inspector
 
                             string nConnection = newConnection.SerializeJson();
 
-                            Intent dData = new Intent();
-                            dData.PutExtra("data_connection", nConnection);
-                            SetResult(Result.Ok, dData);
+                            Intent resultData = new Intent();
+                            resultData.PutExtra("data_connection", nConnection);
+                            SetResult(Result.Ok, resultData);
                             Finish();
                         });
 
@@ -376,9 +375,9 @@ namespace Inspector
 
                             string nConnection = newConnection.SerializeJson();
 
-                            Intent dData = new Intent();
-                            dData.PutExtra("data_connection", nConnection);
-                            SetResult(Result.Ok, dData);
+                            Intent resultData = new Intent();
+                            resultData.PutExtra("data_connection", nConnection);
+                            SetResult(Result.Ok, resultData);
                             Finish();
                         } else
                         {

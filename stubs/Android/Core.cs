@@ -57,7 +57,7 @@ namespace Android.OS
         public void PutStringArray(string key, string[] value) { Map[key] = value; }
     }
 
-    public enum BuildVersionCodes { P = 28 }
+    public enum BuildVersionCodes { O = 26, P = 28, R = 30 }
 
     public static class Build
     {
@@ -320,6 +320,7 @@ namespace Android.Graphics
         public static Color Gray => new Color(128, 128, 128);
         public static Color Green => new Color(0, 128, 0);
         public static Color LightYellow => new Color(255, 255, 224);
+        public static Color White => new Color(255, 255, 255);
         public override string ToString() => argb == Green.argb ? "green" : argb == Gray.argb ? "gray" : "#" + argb.ToString("X8");
     }
 }

@@ -331,7 +331,7 @@ namespace Android.Widget
         public void SetTextColor(Color color) { }
         public void SetHeight(int pixels) { FixedHeight = pixels; }
         public void SetOnEditorActionListener(IOnEditorActionListener l) { }
-        public void SetCompoundDrawablesRelativeWithIntrinsicBounds(Drawable drwableStart, Drawable drwableTop, Drawable drwableEnd, Drawable drwableBottom) { }
+        public void SetCompoundDrawablesRelativeWithIntrinsicBounds(Drawable start, Drawable top, Drawable end, Drawable bottom) { }
         internal override int Measure(int width) => 60 * Math.Max(1, text.Trim().Split('\n').Length);
     }
 
