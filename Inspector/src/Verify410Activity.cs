@@ -105,15 +105,15 @@ namespace Inspector
 
             SupportActionBar.SetDisplayHomeAsUpEnabled(true);
 
-            var t1 = FindViewById<LinearLayout>(Resource.Id.view1);
-            devReport = (TextView)t1.FindViewById(Resource.Id.v1report);
+            var view1 = FindViewById<LinearLayout>(Resource.Id.view1);
+            devReport = (TextView)view1.FindViewById(Resource.Id.v1report);
 
-            var readDlk1 = (Button)t1.FindViewById(Resource.Id.btnRequestLgkData);
-            readDlk1.Click += BtnRead410_Click;
+            var readLgk = (Button)view1.FindViewById(Resource.Id.btnRequestLgkData);
+            readLgk.Click += BtnRead410_Click;
 
-            var t2 = FindViewById<LinearLayout>(Resource.Id.view2);
-            qrReport = (TextView)t2.FindViewById(Resource.Id.v2report);
-            var readQr = (Button)t2.FindViewById(Resource.Id.btnRequestSavedLgkData);
+            var view2 = FindViewById<LinearLayout>(Resource.Id.view2);
+            qrReport = (TextView)view2.FindViewById(Resource.Id.v2report);
+            var readQr = (Button)view2.FindViewById(Resource.Id.btnRequestSavedLgkData);
             readQr.Click += BtnScanQR_Click;
 
             var exportData = FindViewById<Button>(Resource.Id.btnExportData);
@@ -131,7 +131,7 @@ namespace Inspector
             var fn = "lgk_" + id + "_" + System.DateTime.Now.ToString("yyyy-MM-dd") + ".rdf";
             string folderPath = Path.Combine(Android.OS.Environment.ExternalStorageDirectory.Path,
                                              Android.OS.Environment.DirectoryDownloads,
-                                             "LogikaNkp", "reports");
+                                             InspectorApp.LOGIKA_BULK_READ_DIR, InspectorApp.LOGIKA_BULK_REPORT_DIR);
             return (fn, folderPath);
         }
 
@@ -176,7 +176,7 @@ namespace Inspector
                 System.IO.StringWriter stringWriter = new System.IO.StringWriter(new StringBuilder());
                 XmlWriter writer = new XmlTextWriter(stringWriter) { Formatting = System.Xml.Formatting.Indented };
                 xDoc.Save(writer);
-                var s1 = stringWriter.ToString();
+                var xmlText = stringWriter.ToString();
 
                 var (fileName, folderPath) = getFileNameAndPathLgk(resValues[23]);
 
@@ -187,8 +187,7 @@ namespace Inspector
                     throw new Exception("ошибка создания каталога для сохранения файлов (нет прав на доступ к памяти?)");
                 }
 
-                Java.IO.File file;
-                file = new Java.IO.File(dir.AbsolutePath + "/" + fileName);
+                Java.IO.File file = new Java.IO.File(dir.AbsolutePath + "/" + fileName);
                 if (file.Exists())
                 {
                     file.Delete();
@@ -204,17 +203,17 @@ namespace Inspector
 
 
                 byte key = 0x69;
-                byte MaskKey = 66;
+                byte maskKey = 66;
                 using (var fs = System.IO.File.Create(file.AbsolutePath))
                 {
                     using (XorStream xorstream = new XorStream(fs, key))
                     {
-                        using (MaskedGZipStream gzs = new MaskedGZipStream(xorstream, CompressionMode.Compress, MaskKey))
+                        using (MaskedGZipStream gzs = new MaskedGZipStream(xorstream, CompressionMode.Compress, maskKey))
                         {
                             using (StreamWriter st = new StreamWriter(gzs))
                             {
                                 {
-                                    st.Write(s1);
+                                    st.Write(xmlText);
                                 }
                             }
                         }
@@ -307,10 +306,10 @@ namespace Inspector
             List<string> responses = new List<string>();
             for (int i = 0; i < indChannels.Count(); i += bulkSize)
             {
-                var temp_curTags = iter.Take(bulkSize);
+                var curTags = iter.Take(bulkSize);
 
-                int[] curOrdinals = temp_curTags.Select(x => x.Item1).ToArray();
-                int[] curChannels = temp_curTags.Select(x => x.Item2).ToArray();
+                int[] curOrdinals = curTags.Select(x => x.Item1).ToArray();
+                int[] curChannels = curTags.Select(x => x.Item2).ToArray();
 
                 object[] curObjs = null;
                 bool[] curOpers = null;
@@ -320,14 +319,14 @@ namespace Inspector
                     curObjs = InspectorApp.Instance.m4bus.readTagsM4(m as Logika4M, (byte)255, curChannels, curOrdinals, out curOpers);
                 }
 
-                foreach (var temp_curObj in curObjs)
+                foreach (var curObj in curObjs)
                 {
-                    if (temp_curObj is object)
+                    if (curObj is object)
                     {
-                        if (temp_curObj is Byte[])
-                            responses.Add(BitConverter.ToString((Byte[])temp_curObj).Replace("-", ""));
+                        if (curObj is Byte[])
+                            responses.Add(BitConverter.ToString((Byte[])curObj).Replace("-", ""));
                         else
-                            responses.Add(temp_curObj.ToString());
+                            responses.Add(curObj.ToString());
                     }
                     else
                     {
@@ -425,7 +424,7 @@ namespace Inspector
             return s.ToString();
         }
 
-        private bool? _compare(out string resultDesc)
+        private bool? compareCoeffs(out string resultDesc)
         {
             resultDesc = "";
             if ((qrCoeffs != null) && (devCoeffs != null))
@@ -491,7 +490,7 @@ namespace Inspector
 
         private void CompareResults()
         {
-            var res = _compare(out string msg);
+            var res = compareCoeffs(out string msg);
             var ih = FindViewById<ImageView>(Resource.Id.imageHeaderd410);
             var th = FindViewById<AppCompatTextView>(Resource.Id.headerText);
 
@@ -533,11 +532,7 @@ namespace Inspector
                 TryHarder = true,
             };
 
-            ZXing.Result qr = null;
-
-            var t = scanner.Scan();
-
-            qr = await t;
+            ZXing.Result qr = await scanner.Scan();
             if (qr != null)
             {
                 qrCoeffs = null;
@@ -697,9 +692,9 @@ namespace Inspector
 
             // Verify it resolves
             PackageManager packageManager = PackageManager;
-            IList<ResolveInfo> activities1 = packageManager.QueryIntentActivities(intent, 0);
+            IList<ResolveInfo> activities = packageManager.QueryIntentActivities(intent, 0);
 
-            return activities1.Count > 0;
+            return activities.Count > 0;
         }
 
 
@@ -711,7 +706,7 @@ namespace Inspector
             string description;
             NotificationImportance importance;
 
-            if ((int)Android.OS.Build.VERSION.SdkInt < 26)
+            if (Android.OS.Build.VERSION.SdkInt < BuildVersionCodes.O)
             {
                 return;
             }
@@ -720,23 +715,23 @@ namespace Inspector
             description = this.GetString(Resource.String.channel_description_lgk_downoload);
             importance = NotificationImportance.Default;
 
-            NotificationChannel downoload_channel = new NotificationChannel(CHANNEL_ID_PROCESS, name, importance) { Description = description };
+            NotificationChannel downloadChannel = new NotificationChannel(CHANNEL_ID_PROCESS, name, importance) { Description = description };
 
-            downoload_channel.EnableLights(true);
-            downoload_channel.LightColor = Color.Gray.ToArgb();
-            downoload_channel.SetSound(null, null);
+            downloadChannel.EnableLights(true);
+            downloadChannel.LightColor = Color.Gray.ToArgb();
+            downloadChannel.SetSound(null, null);
 
             name = Resources.GetString(Resource.String.channel_name_lgk_results);
             description = this.GetString(Resource.String.channel_description_lgk_results);
             importance = NotificationImportance.Max;
-            NotificationChannel results_channel = new NotificationChannel(CHANNEL_ID_RESULTS, name, importance) { Description = description };
+            NotificationChannel resultsChannel = new NotificationChannel(CHANNEL_ID_RESULTS, name, importance) { Description = description };
 
-            results_channel.EnableLights(true);
-            results_channel.LightColor = Color.Green.ToArgb();
+            resultsChannel.EnableLights(true);
+            resultsChannel.LightColor = Color.Green.ToArgb();
 
             notificationManager = (NotificationManager)GetSystemService(NotificationService);
-            notificationManager.CreateNotificationChannel(downoload_channel);
-            notificationManager.CreateNotificationChannel(results_channel);
+            notificationManager.CreateNotificationChannel(downloadChannel);
+            notificationManager.CreateNotificationChannel(resultsChannel);
 
         }
 
@@ -760,18 +755,17 @@ namespace Inspector
                     .AddCategory(Intent.CategoryLauncher)
                     .AddFlags(ActivityFlags.NewTask);
 
-            PendingIntent pendingIntentShowActivity = null;
-            pendingIntentShowActivity = PendingIntent.GetActivity(this, 0, backIntent, 0);
+            PendingIntent pendingIntentShowActivity = PendingIntent.GetActivity(this, 0, backIntent, 0);
 
             Android.Net.Uri uri = Android.Net.Uri.Parse("file://" + folderPath + "/" + fileName);
 
-            Intent btnViewIntent = new Intent(this, typeof(NotivicationBroadCast));
+            Intent btnViewIntent = new Intent(this, typeof(NotificationBroadcastReceiver));
             btnViewIntent.SetAction(Intent.ActionSend);
             btnViewIntent.SetData(uri);
             PendingIntent pendingSendIntent = PendingIntent.GetBroadcast(this, 0, btnViewIntent, PendingIntentFlags.CancelCurrent);
 
 
-            Intent btnFolderIntent = new Intent(this, typeof(NotivicationBroadCast));
+            Intent btnFolderIntent = new Intent(this, typeof(NotificationBroadcastReceiver));
             Android.Net.Uri uri2 = Android.Net.Uri.Parse("file://" + folderPath);
             btnFolderIntent.SetData(uri2);
             btnFolderIntent.SetAction(Intent.ActionView);
@@ -796,42 +790,42 @@ namespace Inspector
 
         public static void removeAllNotifications()
         {
-            var not_ids = notificationManager.GetActiveNotifications().Select(x => x.Id);
-            foreach (var nId in not_ids)
+            var notificationIds = notificationManager.GetActiveNotifications().Select(x => x.Id);
+            foreach (var notificationId in notificationIds)
             {
-                notificationManager.Cancel(nId);
+                notificationManager.Cancel(notificationId);
             }
         }
 
         [BroadcastReceiver]
-        private class NotivicationBroadCast : BroadcastReceiver
+        private class NotificationBroadcastReceiver : BroadcastReceiver
         {
             public override void OnReceive(Context context, Android.Content.Intent intent)
             {
-                Intent chooseIntent_send = new Intent();
+                Intent sendIntent = new Intent();
 
                 Android.Net.Uri uriSend = intent.Data;
 
-                chooseIntent_send.SetAction(Intent.ActionSend);
-                chooseIntent_send.SetDataAndType(uriSend, "*/*");
-                chooseIntent_send.PutExtra(Intent.ExtraStream, uriSend);
-                chooseIntent_send.SetFlags(ActivityFlags.GrantReadUriPermission);
+                sendIntent.SetAction(Intent.ActionSend);
+                sendIntent.SetDataAndType(uriSend, "*/*");
+                sendIntent.PutExtra(Intent.ExtraStream, uriSend);
+                sendIntent.SetFlags(ActivityFlags.GrantReadUriPermission);
 
                 //Chooser
-                Intent chooseIntent_show = new Android.Content.Intent(Android.Content.Intent.ActionView);
-                chooseIntent_show.SetDataAndType(uriSend, "*/*");
-                chooseIntent_send.SetDataAndType(uriSend, "*/*");
-                chooseIntent_show.PutExtra(Intent.ExtraStream, uriSend);
-                chooseIntent_show.SetFlags(ActivityFlags.GrantReadUriPermission);
+                Intent showIntent = new Android.Content.Intent(Android.Content.Intent.ActionView);
+                showIntent.SetDataAndType(uriSend, "*/*");
+                sendIntent.SetDataAndType(uriSend, "*/*");
+                showIntent.PutExtra(Intent.ExtraStream, uriSend);
+                showIntent.SetFlags(ActivityFlags.GrantReadUriPermission);
 
 
                 switch (intent.Action)
                 {
                     case Intent.ActionView:
-                        context.StartActivity(Intent.CreateChooser(chooseIntent_show, "Выберите приложение для просмотра папки"));
+                        context.StartActivity(Intent.CreateChooser(showIntent, "Выберите приложение для просмотра папки"));
                         break;
                     case Intent.ActionSend:
-                        context.StartActivity(Intent.CreateChooser(chooseIntent_send, "Выберите приложение, чтобы отправить файл"));
+                        context.StartActivity(Intent.CreateChooser(sendIntent, "Выберите приложение, чтобы отправить файл"));
                         break;
                 }
 
