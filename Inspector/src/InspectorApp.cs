@@ -50,7 +50,7 @@ namespace Inspector
         /// </summary>
         public const string LOGIKA_BULK_REPORT_DIR = "reports";
 
-        static InspectorApp _i;
+        static InspectorApp instance;
 
 
         // supported USB devices
@@ -112,7 +112,7 @@ namespace Inspector
             txLightTimer = new System.Threading.Timer(onTxLightTimeout, this, -1, -1);
 
             Log.Debug(TAG, "InspectorApp instance created");
-            _i = this;
+            instance = this;
         }
 
         public override void OnTerminate()
@@ -141,11 +141,11 @@ namespace Inspector
         {
             get
             {
-                if (_i == null)
+                if (instance == null)
                 {
                     throw new Exception("app instance expected to be created by android system");
                 }
-                return _i;
+                return instance;
             }
         }
 
@@ -295,9 +295,9 @@ namespace Inspector
 
         private Meter detectMeter(UsbDevice dev, int timeout)
         {
-            Meter prb = null;
+            Meter meter = null;
 
-            if (prb == null)
+            if (meter == null)
             {
                 byte[] deviceAddress;
 
@@ -307,12 +307,12 @@ namespace Inspector
 
                 lock (this)
                 {
-                    prb = Protocol.AutodetectSPT(connection, BaudRate.Unknown, timeout,
+                    meter = Protocol.AutodetectSPT(connection, BaudRate.Unknown, timeout,
                         askFirmware, askAddress, packMode,
                         null, null, out deviceAddress, out bytesRead, out serviceReply);
                 }
             }
-            return prb;
+            return meter;
         }
 
         private Meter detectMeter(UsbDevice dev)
@@ -792,7 +792,7 @@ namespace Inspector
             lock (this)
             {
                 string[] vals, eus;
-                spbus.readTags(null, null, "", chans.ToArray(), ords.ToArray(), out vals, out eus);
+                spbus.readTags(null, null, "", chans, ords, out vals, out eus);
                 for (int j = 0; j < ords.Length; j++)
                 {
                     tags[j].Value = vals[j];
@@ -823,11 +823,11 @@ namespace Inspector
                     }
                     else
                     {
-                        var first_ = iTags[0];
-                        var last_ = iTags[iTags.Count - 1];
+                        var first = iTags[0];
+                        var last = iTags[iTags.Count - 1];
 
-                        if (tag.Ordinal != first_.Ordinal || tag.Channel.No != first_.Channel.No || 
-                            tag.Index.Value != last_.Index.Value + 1 || iTags.Count >= MAX_TAGS_AT_ONCE)
+                        if (tag.Ordinal != first.Ordinal || tag.Channel.No != first.Channel.No || 
+                            tag.Index.Value != last.Index.Value + 1 || iTags.Count >= MAX_TAGS_AT_ONCE)
                         {
                             updIdxTags6(iTags);
                         }
@@ -881,12 +881,12 @@ namespace Inspector
                 }
                 else if (vtag.def is TagDef4M)
                 {
-                    object val_ = string.IsNullOrEmpty(newValue.Trim()) ? null : newValue;
+                    object value = string.IsNullOrEmpty(newValue.Trim()) ? null : newValue;
                     var wt = new TagWriteData()
                     {
                         channel = vtag.Channel.No,
                         ordinal = vtag.Ordinal,
-                        value = val_,
+                        value = value,
                         oper = setOperative
                     };
                     var res = m4bus.WriteParamsM4(Meter as Logika4M, 0xFF, new TagWriteData[] { wt });
@@ -904,14 +904,13 @@ namespace Inspector
                 }
                 else if (vtag.def is TagDef4L)
                 {
-                    var tag = vtag;
-                    int chNo = tag.Channel.No;
-                    int ord = tag.Ordinal;
-                    object val_ = string.IsNullOrEmpty(newValue.Trim()) ? null : newValue;
-                    if (val_ == null)
+                    int chNo = vtag.Channel.No;
+                    int ord = vtag.Ordinal;
+                    object value = string.IsNullOrEmpty(newValue.Trim()) ? null : newValue;
+                    if (value == null)
                         return "";
 
-                    var res = m4bus.WriteParameterL4(Meter as Logika4L, 0xFF, (byte)chNo, ord, val_.ToString(),
+                    m4bus.WriteParameterL4(Meter as Logika4L, 0xFF, (byte)chNo, ord, value.ToString(),
                         setOperative);
                     return "";
                 }
@@ -1045,7 +1044,7 @@ namespace Inspector
                             {
                                 ArchiveRecord ai;
                                 if (vs != null)
-                                    ai = new ArchiveRecord { timestamp = ss, values = vs.ToArray() };
+                                    ai = new ArchiveRecord { timestamp = ss, values = vs };
                                 else ai = new ArchiveRecord { timestamp = end, values = new object[] { } };
                                 readings.Insert(0, ai);
                             }
@@ -1061,8 +1060,7 @@ namespace Inspector
                         {
                             bool readFlag;
                             DateTime lastTime;
-                            Logika.Comms.Protocols.SPBus.ArchiveRecord[] q;
-                            q = spbus.readArchive(null, null, "", 0, ad.Ordinal, s, end, out readFlag, out lastTime, out se);
+                            Logika.Comms.Protocols.SPBus.ArchiveRecord[] q = spbus.readArchive(null, null, "", 0, ad.Ordinal, s, end, out readFlag, out lastTime, out se);
 
                             foreach (Logika.Comms.Protocols.SPBus.ArchiveRecord arch in q)
                             {
@@ -1217,7 +1215,7 @@ namespace Inspector
                 if (v is Single || v is Double)
                 {
                     double dbl = Convert.ToDouble(v);
-                    return dbl.ToString(displayFormat, (IFormatProvider)NumberFormatInfo.InvariantInfo);
+                    return dbl.ToString(displayFormat, NumberFormatInfo.InvariantInfo);
                 }
                 else if (v is sbyte || v is short || v is int || v is long)
                 {

@@ -19,11 +19,11 @@ namespace Inspector
         {
             if (intent.Action == UsbManager.ActionUsbDeviceAttached)
             {
-                Log.Debug("Inspector", "UsbBroadcastReceiver: known USB device connected");
+                Log.Debug(InspectorApp.TAG, "UsbBroadcastReceiver: known USB device connected");
             }
             else if (intent.Action == UsbManager.ActionUsbDeviceDetached)
             {
-                Log.Debug("Inspector", "UsbBroadcastReceiver: USB device disconnected");
+                Log.Debug(InspectorApp.TAG, "UsbBroadcastReceiver: USB device disconnected");
                 if (InspectorApp.Instance.connection is CdcConnection || InspectorApp.Instance.connection is UsbComConnection)
                     InspectorApp.Instance.Disconnect("USB устройство отключено");
             }

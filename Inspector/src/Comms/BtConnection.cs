@@ -16,7 +16,7 @@ namespace Inspector.Comms
         private DataInputStream inStreamJ;
         private global::System.IO.Stream outStream;
 
-        private string _adr;
+        private string address;
 
         public override void Dispose(bool Disposing) {
         }
@@ -28,7 +28,7 @@ namespace Inspector.Comms
 
         public BtConnection(string address) : base(null, 5000)
         {
-            _adr = address;
+            this.address = address;
             try
             {
                 this.btAdapter = BluetoothAdapter.DefaultAdapter;
@@ -49,8 +49,8 @@ namespace Inspector.Comms
             {
                 BluetoothDevice[] paired = this.btAdapter.BondedDevices.ToArray();
 
-                if(_adr != null)
-                    this.btDev = paired.First(x => x.Address == _adr);
+                if(address != null)
+                    this.btDev = paired.First(x => x.Address == address);
                 else
                     this.btDev = paired.First(x => x.Name.StartsWith("SPT"));
             }

@@ -30,7 +30,7 @@ namespace Inspector.Comms
             {
                 mBaudRate = (int)value;
                 port.SetParameters(mBaudRate, mDataBits, mStopBits, mParity);
-                Log.Debug("Inspector", String.Format("baud rate set to {0}", mBaudRate));
+                Log.Debug(InspectorApp.TAG, String.Format("baud rate set to {0}", mBaudRate));
             }
         }
 
@@ -132,7 +132,7 @@ namespace Inspector.Comms
             this.mParity = Parity;
 
             port.SetParameters(mBaudRate, mDataBits, mStopBits, mParity);
-            Log.Debug("Inspector", String.Format("baud rate set to {0}", (int)baudRate));
+            Log.Debug(InspectorApp.TAG, String.Format("baud rate set to {0}", (int)baudRate));
         }
     }
 }
