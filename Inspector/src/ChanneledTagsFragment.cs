@@ -196,7 +196,7 @@ namespace Inspector
                 var dt = elm as DataTag;
                 if (dt.TimeStamp == DateTime.MinValue && list.Count < MAX_BKG_UPDATE_PACK)
                 {
-                    list.Add((elm as DataTag));
+                    list.Add(dt);
                 }
             }
             else if (elm is DataTag6Container)

@@ -55,9 +55,9 @@ namespace Inspector
 			}
 		}
 
-		public void OnClick(IDialogInterface writeErrordialog, int which)
+		public void OnClick(IDialogInterface dialog, int which)
 		{
-			writeErrordialog.Cancel();
+			dialog.Cancel();
 		}
 
 		#region IOnEditorActionListener Members
@@ -75,9 +75,9 @@ namespace Inspector
 			base.OnCreate(savedInstanceState);
 			this.RequestWindowFeature((int)WindowFeatures.NoTitle);
 			SetContentView(Resource.Layout.writetag_dialog);
-			int height = (int)(mainActivity.Resources.DisplayMetrics.WidthPixels*0.9);
-			int width = (int)(mainActivity.Resources.DisplayMetrics.HeightPixels * 0.9);
-			this.Window.SetLayout(height, ViewGroup.LayoutParams.WrapContent);
+			int width = (int)(mainActivity.Resources.DisplayMetrics.WidthPixels*0.9);
+			int height = (int)(mainActivity.Resources.DisplayMetrics.HeightPixels * 0.9);
+			this.Window.SetLayout(width, ViewGroup.LayoutParams.WrapContent);
 
 			string tagName = (vtag.def is DataTagDef6) ? vtag.Address : vtag.Name;
 			TextView nameBox = (TextView)FindViewById(Resource.Id.nameBox);

@@ -42,16 +42,16 @@ namespace Inspector
 					return;
 
 				ArchiveDescriptorElement[] allData = arc.OrderBy(x => x.ordinal).ThenBy(x => x.channel).ToArray();
-				var real = archive.Meter.ArchiveFields.Where(x => x.ArchiveType == archive.ArchiveType).ToArray();
+				var archiveFields = archive.Meter.ArchiveFields.Where(x => x.ArchiveType == archive.ArchiveType).ToArray();
 				// вот их порядок (по ordinal) не всегда совпадает с байтовым смешением конкретного поля
 				// поэтому для каждой единицы из структуры архива надо определить, где её данные в этом видиоком архиве
 
-				var res = new List<ArchiveFieldDef6>();
+				var fields6 = new List<ArchiveFieldDef6>();
 				for (int i = 0; i < EUs.Length; i++)
 				{
 					try
 					{
-						ArchiveFieldDef rr = real.First(x => x.Ordinal == allData[i].ordinal);
+						ArchiveFieldDef field = archiveFields.First(x => x.Ordinal == allData[i].ordinal);
 						string name = allData[i].name;
 						name = name.Replace("(м)", "").Replace("(д)", "").Replace("(с)", "").Replace("(ч)", "");
 						if (name.Length > 2 && char.IsDigit(name.Last()))
@@ -63,17 +63,17 @@ namespace Inspector
 								name = name.Replace("т", " т");
 							else if (name[name.Length - 3] == 'п')
 								name = name.Replace("п", " п");
-						ArchiveFieldDef6 rr1 = new ArchiveFieldDef6(rr.ChannelDef, rr.ArchiveType,
+						ArchiveFieldDef6 field6 = new ArchiveFieldDef6(field.ChannelDef, field.ArchiveType,
 							name,
-							rr.Description, allData[i].ordinal, rr.StdVar, rr.ElementType, rr.DbType, rr.DisplayFormat);
-						res.Add(rr1);
+							field.Description, allData[i].ordinal, field.StdVar, field.ElementType, field.DbType, field.DisplayFormat);
+						fields6.Add(field6);
 					}
 					catch
 					{
 					}
 				}
 
-				this.fields = res.ToArray();
+				this.fields = fields6.ToArray();
 			}
 		}
 
@@ -217,7 +217,7 @@ namespace Inspector
 			eu = (eu ?? "");
 			if (valStr == string.Empty)
 			{
-				valStr = $"{VTagTreeAdapter.NODATA_OPEN}#н/д{VTagTreeAdapter.NODATA_CLOSE}";
+				valStr = VTagTreeAdapter.NODATA_OPEN + VTagTreeAdapter.TAG_NULL_DISPLAY_STR + VTagTreeAdapter.NODATA_CLOSE;
 				eu = VTagTreeAdapter.NODATA_OPEN + eu + VTagTreeAdapter.NODATA_CLOSE;
 			}
 
@@ -256,8 +256,8 @@ namespace Inspector
 
 		void rowButton_Click(object sender, EventArgs e)
 		{
-			Button bn = sender as Button;
-			View view = (View)bn.Parent;
+			Button button = sender as Button;
+			View view = (View)button.Parent;
 			ExpandableListView expListView = (ExpandableListView)view.Parent;
 			int flatPos = expListView.GetPositionForView(view);
 			long pos = expListView.GetExpandableListPosition(flatPos);

@@ -124,7 +124,7 @@ namespace Inspector
             XmlElement element = doc.CreateElement("Tag");
             if (hasUniqueOrdinal | isX4)
             {
-                element.SetAttribute("Ordinal", ordinal.ToString());
+                element.SetAttribute("Ordinal", ordinal);
             }
             element.SetAttribute("Name", name);
             element.SetAttribute("Id", name);
@@ -145,7 +145,7 @@ namespace Inspector
         public static string SaveXmlDoc(Meter m, Tag[] tags, string[] values, bool[] opers, string[] eus, 
             string name, string description, string serialNumber, string Id)
         {
-            var tempQuery = from tag in tags
+            var containers = from tag in tags
                             where tag is DataTag6Container
                             select tag;
             if (((tags.Length != values.Length) || (tags.Length != opers.Length) || (tags.Length != eus.Length)))
@@ -179,7 +179,7 @@ namespace Inspector
                     }
                     else
                     {
-                        Tag commonTag = tempQuery.First(x => x.Ordinal == dataTagGroup.Key);
+                        Tag commonTag = containers.First(x => x.Ordinal == dataTagGroup.Key);
                         XmlElement dataElem = doc.CreateElement("TagGroup");
                         dataElem.SetAttribute("Ordinal", dataTagGroup.Key.ToString());
                         dataElem.SetAttribute("Name", commonTag.def.Name);
@@ -200,7 +200,7 @@ namespace Inspector
         /// <summary>
         /// Сохранение счётчика в документ Xml (аналогично WindowsInspector)
         /// </summary>
-        public static XmlDocument SimpleSaveXmlDoc(Meter m, string[] names, int[] ordinals, int[] chamnnels, string[] values,
+        public static XmlDocument SimpleSaveXmlDoc(Meter m, string[] names, int[] ordinals, int[] channels, string[] values,
             string serialNumber, string Id)
         {
             if (names.Length != values.Length)
@@ -221,7 +221,7 @@ namespace Inspector
                                  oper = false,
                                  eu = "",
                                  ordinal = ordinals[i],
-                                 channel = chamnnels[i]
+                                 channel = channels[i]
                              }).ToArray();
 
             XmlElement channelElem = doc.CreateElement("Channel");

@@ -52,28 +52,27 @@ namespace Inspector
 
 			if (view == null) {
 				var inflater = (LayoutInflater)this.Context.GetSystemService (Context.LayoutInflaterService);
-				Android.Views.View v = inflater.Inflate (Resource.Layout.arch_evt, null);
-				view = v;
+				view = inflater.Inflate (Resource.Layout.arch_evt, null);
 				view.Tag = new EvtViewHolder(view);
 			}
 
-			EvtViewHolder hldr = (EvtViewHolder)view.Tag;
+			EvtViewHolder holder = (EvtViewHolder)view.Tag;
 
 			var evt = items[groupPosition];
-			hldr.tvTime.Text = evt.timestamp.ToString("dd.MM.yyyy HH:mm:ss");
+			holder.tvTime.Text = evt.timestamp.ToString("dd.MM.yyyy HH:mm:ss");
 			string sEvent = System.Convert.ToString(evt.values[0]);
-			hldr.tvEvent.Text = sEvent;
-			hldr.tvDesc.Text = "";
+			holder.tvEvent.Text = sEvent;
+			holder.tvDesc.Text = "";
 
 			if (archive.ArchiveType == ArchiveType.ErrorsLog) {
 				int NSno = getNSno (sEvent);
 				if (NSno >= 0) {
 					if (this.archive.Meter is Logika4) {
-						hldr.tvDesc.Text = (this.archive.Meter as Logika4).GetNSDescription (NSno);
+						holder.tvDesc.Text = (this.archive.Meter as Logika4).GetNSDescription (NSno);
 					} else if (this.archive.Meter is Logika6) {
-						hldr.tvDesc.Text = System.Convert.ToString (evt.values[1]);
+						holder.tvDesc.Text = System.Convert.ToString (evt.values[1]);
 					} else {
-						hldr.tvDesc.Text = "?";
+						holder.tvDesc.Text = "?";
 					}
 				}
 			}

@@ -59,13 +59,13 @@ namespace Inspector
 			string eu = t.EU ?? "";
 			if (t.TimeStamp == DateTime.MinValue)
 			{
-				valStr = $"{NODATA_OPEN}·</font>";
+				valStr = $"{NODATA_OPEN}·{NODATA_CLOSE}";
 				eu = "";
 			}
 
 			if (valStr == string.Empty) // не должно произойти, если в Logika6 правильно заполнены форматы отображения в технологических тегах
 			{
-				valStr = $"{NODATA_OPEN}#н/д{NODATA_CLOSE}";
+				valStr = NODATA_OPEN + TAG_NULL_DISPLAY_STR + NODATA_CLOSE;
 				eu = NODATA_OPEN + eu + NODATA_CLOSE;
 			}
 
