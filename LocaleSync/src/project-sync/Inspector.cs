@@ -12,9 +12,7 @@ namespace LocaleInpector {
 
 
         public static int Main() {
-            int r = MainCore();
-
-            return r;
+            return MainCore();
         }
 
         private static int MainCore() {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Inspector.Tests.App
 {
-    /// <summary>A2-A5: Bluetooth, TCP and UDP connections, saved connections, Bluetooth search and pairing.</summary>
+    /// <summary>Bluetooth, TCP and UDP connections, saved connections, Bluetooth search and pairing.</summary>
     public class ConnectionTests
     {
         const string BtAddress = "00:1A:7D:DA:71:13";

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Inspector.Tests.App
 {
-    /// <summary>A6 current values, A7 writing settings, A13 traffic lights, A8 interval archives, A9 service archives, and their rules.</summary>
+    /// <summary>Current values, writing settings, traffic lights, interval archives, service archives, and their rules.</summary>
     public class MeterDataTests
     {
         static readonly CultureInfo ru = CultureInfo.GetCultureInfo("ru");

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Inspector.Tests.App
 {
-    /// <summary>A1: USB serial cables and Logika CDC devices.</summary>
+    /// <summary>USB serial cables and Logika CDC devices.</summary>
     public class UsbTests
     {
         [Theory]

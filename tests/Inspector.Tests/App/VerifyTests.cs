@@ -12,10 +12,10 @@ using Xunit;
 
 namespace Inspector.Tests.App
 {
-    /// <summary>A10 device information, A11 LGK410 check (QR code and signature), A12 passport export (.rdf, notification), A14 SaveLoadFile.</summary>
+    /// <summary>Device information, the LGK410 check (QR code and signature), the passport export (.rdf, notification), SaveLoadFile.</summary>
     public class VerifyTests
     {
-        // ---- A10
+        // ---- device information
 
         [Theory]
         [InlineData("spt941", "СПТ941 мод. 1", "Заводской номер: 12345", "ИД: 941-Котельная")]
@@ -36,7 +36,7 @@ namespace Inspector.Tests.App
             }
         }
 
-        // ---- A11
+        // ---- LGK410 check
 
         [Theory]
         [InlineData(true, "ZS2:  12345678")]
@@ -112,7 +112,7 @@ namespace Inspector.Tests.App
             }
         }
 
-        // ---- A12
+        // ---- passport export
 
         [Fact]
         public void PassportIsExportedToRdfWithANotificationToShareOrOpen()
@@ -155,7 +155,7 @@ namespace Inspector.Tests.App
             }
         }
 
-        // ---- A14 (SaveLoadFile is internal: its public static calls are reached by name)
+        // ---- SaveLoadFile (internal: its public static calls are reached by name)
 
         [Theory]
         [InlineData("TSPT943rev3", true)]
