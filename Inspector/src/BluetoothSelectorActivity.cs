@@ -127,8 +127,8 @@ namespace Inspector
             FAB = FindViewById<Android.Support.Design.Widget.FloatingActionButton>(Resource.Id.FloatingActionButton);
             FAB.Click += (object sender, System.EventArgs e) =>
             {
-                bool discovery1 = bluetoothAdapter.StartDiscovery();
-                if (discovery1 == false)
+                bool discoveryStarted = bluetoothAdapter.StartDiscovery();
+                if (discoveryStarted == false)
                 {
                     BluetoothAdapter.DefaultAdapter.CancelDiscovery();
                     progressBar.Visibility = ViewStates.Invisible;
