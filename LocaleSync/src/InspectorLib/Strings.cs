@@ -21,8 +21,8 @@ namespace LocaleInpector
     {
       int cr2lf = CountSubstrings(source, "\r\r\n");
       int crlf = CountSubstrings(source, "\r\n") - cr2lf;
-      int cr = CountSubstrings(source, "\r") - crlf;
-      int lf = CountSubstrings(source, "\n") - crlf;
+      int cr = CountSubstrings(source, "\r") - crlf - 2 * cr2lf;
+      int lf = CountSubstrings(source, "\n") - crlf - cr2lf;
 
       int max = 0;
       string ret = string.Empty;

@@ -88,7 +88,7 @@ namespace LocaleInpector {
 
             Output.OpenH1(saveStatus.Comparisons.ToString() + "/" + saveStatus.Files + " files have been modified (" + m_config.Elapsed + ")");
             Output.Close();
-            return true;
+            return totalStatus.Errors == 0;
         }
     }
 }

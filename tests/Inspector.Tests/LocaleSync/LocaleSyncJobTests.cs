@@ -57,8 +57,11 @@ namespace Inspector.Tests.LocaleSync
             using (var run = new LocaleSyncRun())
             {
                 LocaleSyncRun.Write(run.Original("a.properties"), "# ***** BEGIN LICENSE BLOCK *****\n# Contributor(s):\n#   First\n#\n# ***** END LICENSE BLOCK *****\nk=v\n");
+                LocaleSyncRun.Write(run.Original("b.properties"), "# ***** BEGIN LICENSE BLOCK *****\r\r\n# Contributor(s):\r\r\n#\r\r\n# ***** END LICENSE BLOCK *****\r\r\n");
                 run.Run("/contributors:Ann Lee <mailto:ann@example.org>;Bob");
                 Assert.Equal("# ***** BEGIN LICENSE BLOCK *****\n# Contributor(s):\n#   First\n#   Ann Lee <mailto:ann@example.org>\n#   Bob\n#\n# ***** END LICENSE BLOCK *****\nk=v\n", File.ReadAllText(run.Target("a.properties")));
+                // lines ending in CR CR LF
+                Assert.Equal("# ***** BEGIN LICENSE BLOCK *****\r\r\n# Contributor(s):\r\r\n#   Ann Lee <mailto:ann@example.org>\r\r\n#   Bob\r\r\n#\r\r\n# ***** END LICENSE BLOCK *****\r\r\n", File.ReadAllText(run.Target("b.properties")));
             }
         }
 
@@ -89,6 +92,7 @@ namespace Inspector.Tests.LocaleSync
 
                 string report = run.Run();
                 Assert.Contains("[NOT FOUND] " + run.Original(""), report);
+                Assert.Equal(1, run.ExitCode);
                 Assert.Empty(Directory.GetFileSystemEntries(run.Target("")));
             }
         }
