@@ -213,8 +213,9 @@ namespace Inspector
                     SetResult(Android.App.Result.Ok, returnIntent);
                     Finish();
                 }
-                catch
+                catch (System.Exception ex)
                 {
+                    Toast.MakeText(this, "Ошибка: " + ex.Message, ToastLength.Short).Show();
                 }
             };
         }

@@ -116,14 +116,19 @@ namespace Inspector {
 		private void showArchive()
 		{
 			if ( ActivePage < 0 ) return;
-			var cv = channelViews[ActivePage];
+			int page = ActivePage;
+			var cv = channelViews[page];
 			Task.Factory.StartNew(() => {
-				if ( !cv.readDone ) {
-					try {
-						cv.initDoneEvt.WaitOne();
-						rowHeightKnown.WaitOne();
-						cv.readDone = readArchives(ActivePage);
-					} catch ( Exception ) {
+				// страница читается одной задачей, даже если её выбирали несколько раз
+				lock ( cv ) {
+					if ( !cv.readDone ) {
+						try {
+							cv.initDoneEvt.WaitOne();
+							rowHeightKnown.WaitOne();
+							cv.readDone = readArchives(page);
+						} catch ( Exception ex ) {
+							Android.App.Application.SynchronizationContext.Post(_ => Toast.MakeText(Android.App.Application.Context, "Ошибка: " + ex.Message, ToastLength.Short).Show(), null);
+						}
 					}
 				}
 			});
@@ -147,11 +152,13 @@ namespace Inspector {
 						System.Threading.Thread.Sleep(500);
 						mainActivity.ShowToast("больше данных нет", GravityFlags.Center, 0);
 					} else {
-						(cv.adapter as ArchiveListAdapter).InsertBefore(newRecords);
-						mainActivity.RunOnUiThread(() => cv.adapter.NotifyDataSetChanged());
+						mainActivity.RunOnUiThread(() => {
+							(cv.adapter as ArchiveListAdapter).InsertBefore(newRecords);
+							cv.adapter.NotifyDataSetChanged();
+						});
 					}
 					st = istStart;
-					updateTitle();
+					mainActivity.RunOnUiThread(updateTitle);
 				}
 			} catch ( Exception ex ) {
 				mainActivity.ShowToast("ошибка: " + ex.Message, GravityFlags.Center, 0);

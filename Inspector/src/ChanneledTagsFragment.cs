@@ -162,29 +162,36 @@ namespace Inspector
 
         void updateVisibleTags(ChView cv)
         {
-            ExpandableListView lv = (ExpandableListView)cv.view.FindViewById(Resource.Id.tagsView);
-            if (lv == null)
-                return;
-            View fstChild = lv.GetChildAt(0);
-            if (fstChild == null)
-                return;
-            VTagTreeAdapter adapter = lv.ExpandableListAdapter as VTagTreeAdapter;
+            VTagTreeAdapter adapter = null;
+            List<DataTag> tags = new List<DataTag>();
+            // видимые строки списка определяются в потоке UI, чтение тегов - в потоке таймера
+            Application.SynchronizationContext.Send(_ =>
+            {
+                ExpandableListView lv = (ExpandableListView)cv.view.FindViewById(Resource.Id.tagsView);
+                if (lv == null)
+                    return;
+                View fstChild = lv.GetChildAt(0);
+                if (fstChild == null)
+                    return;
+                adapter = lv.ExpandableListAdapter as VTagTreeAdapter;
+                if (adapter == null)
+                    return;
+                int first = lv.FirstVisiblePosition;
+                int last = lv.LastVisiblePosition;
+                for (int i = first; i <= last; i++)
+                {
+                    long pos = lv.GetExpandableListPosition(i);
+                    int group = ExpandableListView.GetPackedPositionGroup(pos);
+                    int child = ExpandableListView.GetPackedPositionChild(pos);
+                    Tag t = adapter.GetItem(group, child);
+                    if (t is DataTag)
+                    {
+                        tags.Add(t as DataTag);
+                    }
+                }
+            }, null);
             if (adapter == null)
                 return;
-            List<DataTag> tags = new List<DataTag>();
-            int first = lv.FirstVisiblePosition;
-            int last = lv.LastVisiblePosition;
-            for (int i = first; i <= last; i++)
-            {
-                long pos = lv.GetExpandableListPosition(i);
-                int group = ExpandableListView.GetPackedPositionGroup(pos);
-                int child = ExpandableListView.GetPackedPositionChild(pos);
-                Tag t = adapter.GetItem(group, child);
-                if (t is DataTag)
-                {
-                    tags.Add(t as DataTag);
-                }
-            }
             InspectorApp.Instance.RefreshTags(tags.ToArray(), false);
             Application.SynchronizationContext.Post(_ => { adapter.NotifyDataSetChanged(); }, null);
         }

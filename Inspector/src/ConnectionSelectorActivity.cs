@@ -252,7 +252,11 @@ namespace Inspector
                     {
                         InspectorApp.selectedBluetoothDevice = BluetoothAdapter.DefaultAdapter.BondedDevices.First(x => x.Address == pendingAddress);
                     }
-                    catch { return; }
+                    catch
+                    {
+                        Toast.MakeText(this, "Нарушены настройки соединения с устройством. Выполните поиск прибора.", ToastLength.Short).Show();
+                        return;
+                    }
 
                     Intent resultData = new Intent();
                     resultData.PutExtra("data_connection", pendingConnection);

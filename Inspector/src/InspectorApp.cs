@@ -228,23 +228,29 @@ namespace Inspector
             {
                 throw new Exception("невозможно открыть устройство");
             }
-            UsbInterface iface = device.GetInterface(0);
-            devConn.ClaimInterface(iface, true);
-            byte[] descriptors = devConn.GetRawDescriptors();
-            byte[] bArray = new byte[255];
+            try
+            {
+                UsbInterface iface = device.GetInterface(0);
+                devConn.ClaimInterface(iface, true);
+                byte[] descriptors = devConn.GetRawDescriptors();
+                byte[] bArray = new byte[255];
 
-            int manufacturerId, productId;
-            manufacturerId = descriptors[14] /* iManufacturer */;
-            productId = descriptors[15] /* iProduct */;
+                int manufacturerId, productId;
+                manufacturerId = descriptors[14] /* iManufacturer */;
+                productId = descriptors[15] /* iProduct */;
 
-            int sz = devConn.ControlTransfer(UsbAddressing.In, MANUFACTURER_REQUEST,
-                ((MANUFACTURER_DESCRIPTOR << 8) | manufacturerId), 0, bArray, 255, 0);
-            manufacturer = Encoding.Unicode.GetString(bArray, 2, sz - 2);
+                int sz = devConn.ControlTransfer(UsbAddressing.In, MANUFACTURER_REQUEST,
+                    ((MANUFACTURER_DESCRIPTOR << 8) | manufacturerId), 0, bArray, 255, 0);
+                manufacturer = Encoding.Unicode.GetString(bArray, 2, sz - 2);
 
-            sz = devConn.ControlTransfer(UsbAddressing.In, MANUFACTURER_REQUEST,
-                ((MANUFACTURER_DESCRIPTOR << 8) | productId), 0, bArray, 255, 0);
-            product = Encoding.Unicode.GetString(bArray, 2, sz - 2);
-            devConn.Close();
+                sz = devConn.ControlTransfer(UsbAddressing.In, MANUFACTURER_REQUEST,
+                    ((MANUFACTURER_DESCRIPTOR << 8) | productId), 0, bArray, 255, 0);
+                product = Encoding.Unicode.GetString(bArray, 2, sz - 2);
+            }
+            finally
+            {
+                devConn.Close();
+            }
         }
 
         /// <summary>
@@ -510,6 +516,7 @@ namespace Inspector
                     catch (Exception e)
                     {
                         ret = e.Message;
+                        Disconnect(null);
                     }
                 }
                 finally
@@ -564,6 +571,7 @@ namespace Inspector
                 catch (Exception e)
                 {
                     ret = e.Message;
+                    Disconnect(null);
                 }
                 finally
                 {

@@ -70,6 +70,8 @@ namespace Inspector
 					}
 					catch
 					{
+						// поле без описания остаётся на своём месте, чтобы поля совпадали со значениями и единицами
+						fields6.Add(null);
 					}
 				}
 
@@ -121,9 +123,9 @@ namespace Inspector
 
 			string[] importantTags = new string[] { "СП", "Tи", "НС" };
 			string res = "";
-			try
+			for (int i = 0; i < importantTags.Length; i++)
 			{
-				for (int i = 0; i < importantTags.Length; i++)
+				try
 				{
 					string tName = importantTags[i];
 					ArchiveFieldDef f = fields.SingleOrDefault(x => x.Name.StartsWith(tName));
@@ -131,8 +133,8 @@ namespace Inspector
 					string val = InspectorApp.getTagDisplayValue(tName, r.values[idx], f.DisplayFormat);
 					res += trimIntervalName(f.Name) + "=" + val + " ";
 				}
+				catch { }
 			}
-			catch { }
 			return res;
 		}
 
@@ -148,7 +150,7 @@ namespace Inspector
 				try
 				{
 					string tName = importantTags[i];
-					ArchiveFieldDef f = fields.First(x => x.Name.StartsWith(tName));
+					ArchiveFieldDef f = fields.First(x => x != null && x.Name.StartsWith(tName));
 					int idx = Array.IndexOf(fields, f);
 					string val = InspectorApp.getTagDisplayValue(tName, r.values[idx], f.DisplayFormat);
 					res += trimIntervalName(f.Name).Replace(" ", "") + "=" + val + " " + EUs[idx];
@@ -238,7 +240,7 @@ namespace Inspector
 				vh.ivExpand.LayoutParameters.Width = 0;
 			}
 
-			if (childPosition >= fields.Length)
+			if (childPosition >= fields.Length || fields[childPosition] == null)
 				return view;
 
 			vh = (VTagTreeAdapter.TagViewHolder)view.Tag;

@@ -26,11 +26,17 @@ namespace Inspector
         }
         public string SerializeJson()
         {
-            return "{\"name\":\"" + name +
-                "\",\"adr\":\"" + adr +
+            return "{\"name\":\"" + escape(name) +
+                "\",\"adr\":\"" + escape(adr) +
                 "\",\"port\":\"" + port +
                 "\",\"type\":\"" + type +
                 "\",\"timeout\":\"" + timeout + "\"}";
+        }
+
+        // строка внутри кавычек JSON: обратная косая черта и кавычка экранируются
+        static string escape(string s)
+        {
+            return s?.Replace("\\", "\\\\").Replace("\"", "\\\"");
         }
     }
 }

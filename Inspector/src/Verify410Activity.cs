@@ -532,7 +532,7 @@ namespace Inspector
                 TryHarder = true,
             };
 
-            ZXing.Result qr = await scanner.Scan();
+            ZXing.Result qr = await scanner.Scan(options);
             if (qr != null)
             {
                 qrCoeffs = null;
@@ -632,7 +632,7 @@ namespace Inspector
             public override int Read(byte[] buffer, int offset, int count)
             {
                 var read = inner.Read(buffer, offset, count);
-                for (int i = 0; i < count; i++)
+                for (int i = 0; i < read; i++)
                 {
                     buffer[offset + i] = (byte)(buffer[offset + i] ^ key);
                 }

@@ -15,7 +15,7 @@ namespace ZXing.Mobile
     public class MobileBarcodeScanner
     {
         // The scan screen closes with what the camera saw, or with nothing when it saw no code.
-        public Task<Result> Scan()
+        public Task<Result> Scan(MobileBarcodeScanningOptions options)
         {
             var done = new TaskCompletionSource<Result>();
             var phone = Phone.Current;

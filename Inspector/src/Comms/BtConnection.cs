@@ -69,6 +69,7 @@ namespace Inspector.Comms
                 this.outStream = this.btSocket.OutputStream;
             } catch
             {
+                this.btSocket?.Close();
                 throw new Exception("Ошибка при установке Bluetooth-подключения к устройству.");
             }
         }

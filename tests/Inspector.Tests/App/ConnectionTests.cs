@@ -163,10 +163,10 @@ namespace Inspector.Tests.App
                 Assert.Contains("buttons: [Ок] [Отмена]", screen);
                 Assert.Contains("[Ок] (disabled)", app.Run("type EditText Котельная"));
                 Assert.Contains("[Ок] (disabled)", app.Run("type EditText"));
-                Assert.Contains("1: Узел | Bluetooth: " + BtAddress, app.Run("type EditText Узел", "dialog Ок"));
+                Assert.Contains("1: Узел \"Юг\" | Bluetooth: " + BtAddress, app.Run("type EditText Узел \"Юг\"", "dialog Ок"));
                 app.Run("back");
-                Assert.Contains("1: Узел | Bluetooth: " + BtAddress, app.Run("menu Подключиться"));
-                Assert.Contains("\"name\":\"Узел\"", SavedJson(app));
+                Assert.Contains("1: Узел \"Юг\" | Bluetooth: " + BtAddress, app.Run("menu Подключиться"));
+                Assert.Contains("\"name\":\"Узел \\\"Юг\\\"\"", SavedJson(app));
             }
         }
 
@@ -227,6 +227,12 @@ namespace Inspector.Tests.App
                 screen = app.Run("dialog Ок");
                 Assert.Contains("== Выбор Bluetooth-устройства", screen);
                 Assert.Contains("0: LOGIKA SPT941 | " + BtAddress, screen);
+
+                // Bluetooth turned on for it: the same is told
+                app.Phone.Bluetooth = BluetoothMode.Off;
+                app.Run("back", "item listConnections 0");
+                Assert.Contains("Нарушены настройки соединения с устройством. Выполните поиск прибора.", app.Phone.Toasts);
+                Assert.Null(InspectorApp.Instance.connection);
             }
         }
 
@@ -279,6 +285,7 @@ namespace Inspector.Tests.App
                 string screen = app.Run("screen");
                 Assert.DoesNotContain("[ChanneledTagsFragment]", screen);
                 Assert.DoesNotContain("Отключиться", screen);
+                Assert.False(InspectorApp.Instance.IsConnected);
             }
         }
     }

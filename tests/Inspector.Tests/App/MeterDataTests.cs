@@ -204,6 +204,18 @@ namespace Inspector.Tests.App
             }
         }
 
+        [Fact]
+        public void ArchiveRowSummaryShowsTheTagsTheRecordHas()
+        {
+            // ЛГК410 records have no СП
+            using (var app = new AppSession("lgk410", "ftdi"))
+            {
+                Connect(app);
+                app.Run("menu Архив: месячный архив");
+                Assert.Matches(@"\| Tи=[\d.]+ НС=", Until(app, x => x.Contains("MyExpandableListView: rows")));
+            }
+        }
+
         [Theory]
         [InlineData("spt941", "ftdi", -75, 29, "НС08- | температура t1 вне диапазона", "НС03+ | параметр tх вне диапазона", "СР: 25 -> 1")]
         [InlineData("spt961", "cdc", -30, 20, "НС04+ | обрыв датчика давления т2", "НС12+ | расход т1 вне диапазона", "024: 0 -> 9")]

@@ -152,6 +152,11 @@ namespace Inspector.Tests.App
                 Assert.Equal(xml, ReadRdf(path));
                 screen = app.Run("notification Отправить файл");
                 Assert.Contains("opened: chooser \"Выберите приложение, чтобы отправить файл\"", screen);
+
+                // the masking stream unmasks only the bytes it has read
+                byte[] buffer = { 0, 0, 7, 7 };
+                Assert.Equal(2, new Verify410Activity.XorStream(new MemoryStream(new byte[] { 1, 2 }), 0x69).Read(buffer, 0, 4));
+                Assert.Equal(new byte[] { 0x68, 0x6B, 7, 7 }, buffer);
             }
         }
 
